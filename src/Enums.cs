@@ -2,8 +2,6 @@ namespace DesktopRain;
 
 internal enum BatteryMode { Normal, SaveEnergy, Pause }
 
-internal enum ButtonKind { Standard, Accent, Subtle }
-
 internal enum FlakeSize { Fine, Mixed, Large }
 
 internal enum FogLevel { Off, Mist, Fog, Dense }

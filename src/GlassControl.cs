@@ -44,7 +44,7 @@ internal abstract class GlassControl : Control, IAnimated {
 
 	/// <summary>Pixel factor: 1 at 96 DPI, 1.25 at 120, 1.5 at 144 (control sizes/offsets
 	/// scale by this).</summary>
-	protected float S => DeviceDpi / 96f;
+	protected float S => this.DeviceDpi / 96f;
 
 	/// <summary>True while the pointer is over the control.</summary>
 	protected bool Hovered => _hover;

@@ -367,7 +367,10 @@ static class Installer
     // Via the WScript.Shell automation object, so there's no COM interop to maintain by hand
     static void CreateShortcut(string path, string target)
     {
-        var type = Type.GetTypeFromProgID("WScript.Shell");
+        Type? type;
+        // Mono has no COM activation at all, and says so by throwing rather than returning null.
+        try { type = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { return; }
         // Without WScript.Shell there's no shortcut, and installing carries on without one.
         if (type is null)
             return;

@@ -46,7 +46,7 @@ internal sealed class Overlay : IDisposable
     /// Who a key was signed for, when the signature holds and the key was signed for this
     /// computer; otherwise null.
     /// </summary>
-    private static string LicenceId(string key, string pc)
+    internal static string? LicenceId(string key, string pc)
     {
         // This decodes base64url: '-' and '_' map back to '+' and '/', and the missing '=' padding
         // is restored before decoding.
@@ -241,7 +241,9 @@ internal sealed class Overlay : IDisposable
             if (now >= lastBattery)
             {
                 lastBattery = now + 5.0;
-                saving = SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline;
+                // Mono's X11 driver has no power status, and a machine that can't tell runs on mains.
+                try { saving = SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
+                catch (NotImplementedException) { saving = false; }
             }
             bool compact = saving && settings.OnBattery == BatteryMode.SaveEnergy;
             bool freeze = saving && settings.OnBattery == BatteryMode.Pause;

@@ -247,7 +247,7 @@ internal sealed class RainScene
         float snowGravity = snowing && active && s.PileUp ? 0f : (mix.RainShare > 0f ? 1.2f : 0.5f) * g.Scale;
         _snow.Update(dt, _time, _wind, mix.SnowShare * density, snowGravity, mix.Snow, mix.Flakes, s.SplashOnWindows, s.PileUp && snowing, g);
         _hail.Update(dt, _wind, mix.HailShare * density, mix.HailShare <= 0f || !active, mix.Hail, mix.Stones, mix.Pellets, s.SplashOnWindows, s.PileUp && s.Weather == Weather.Hail, g);
-        bool windy = active && s.Leaves != Leaves.Off;
+        bool windy = active && s.Leaves != LeafAmount.Off;
         float leafRate = windy ? _ramp * Math.Clamp(0.6f + 0.12f * MathF.Abs(_wind), 0.6f, 1.5f) : 0f;
         _leaves.Update(dt, _wind, leafRate, !windy, s.Leaves, s.SplashOnWindows, g);
 

@@ -12,6 +12,12 @@ sealed partial class RainSynth
     /// rate; changing it retunes all filters and decays consistently.
     /// </summary>
     public const int SampleRate = 44_100;
+    /// <summary>Stereo: Render fills the left and right samples of each frame in turn.</summary>
+    public const int Channels = 2;
+    /// <summary>16-bit PCM, one short per sample.</summary>
+    public const int BitsPerSample = 16;
+    /// <summary>Bytes per frame: one 16-bit sample for each channel.</summary>
+    public const int BlockAlign = Channels * BitsPerSample / 8;
     /// <summary>
     /// Per channel; a drop or hail voice is only started while fewer than this many are active, so
     /// heavy rain saturates rather than overruns the arrays.

@@ -125,7 +125,7 @@ sealed class SettingsWindow : Form, IGlassHost
 	/// Turns a size in 96-dpi units into pixels for the display the window is on: at 144 dpi, S(20)
 	/// is 30.
 	/// </summary>
-	int S(float value) => (int)MathF.Round(value * DeviceDpi / 96f);
+	int S(float value) => (int)MathF.Round(value * this.DeviceDpi / 96f);
 
 	protected override void OnHandleCreated(EventArgs e)
 	{
@@ -335,7 +335,7 @@ sealed class SettingsWindow : Form, IGlassHost
 		_backdrop?.Dispose();
 		_backdrop = new(ClientSize.Width, ClientSize.Height, PixelFormat.Format32bppPArgb);
 		using var g = Graphics.FromImage(_backdrop);
-		float dpi = DeviceDpi / 96f;
+		float dpi = this.DeviceDpi / 96f;
 		GlassPaint.Sky(g, ClientSize, _theme, dpi);
 		GlassPaint.Card(g, SidePanel, 16 * dpi, _theme, dpi, null);
 		Invalidate();
@@ -846,7 +846,7 @@ sealed class SettingsWindow : Form, IGlassHost
 		BeginCard("Fine-tuning");
 		Slider(MenuGlyph.Drip, "Amount", "How much falls, compared with the intensity above. Double-click to reset.",
 			0.25f, 2f, 0.05f, () => _s.DensityScale, v => _s.DensityScale = v, v => $"{v:P0}", standard: 1f);
-		Slider(MenuGlyph.Cloudy, "Visibility", "How strongly the weather and clouds show over your screen.",
+		Slider(MenuGlyph.Cloud, "Visibility", "How strongly the weather and clouds show over your screen.",
 			0.30f, 1.8f, 0.05f, () => _s.Opacity, v => _s.Opacity = v, v => $"{v:P0}", standard: 1f);
 
 		// Once you drag it, the wind stays set until a double-click takes the custom value

@@ -265,7 +265,9 @@ internal sealed class TrayApp : ApplicationContext
         return result;
     }
 
-    static void OpenLink(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    // Mono's shell execute fails on links, so there the desktop's opener gets the link itself.
+    static void OpenLink(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url) { UseShellExecute = true });
 
     void Commit()
     {

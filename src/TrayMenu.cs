@@ -430,7 +430,7 @@ sealed class TrayMenu
         }
         // Each submenu is a separate popup and does not inherit the parent's renderer, margins or
         // padding.
-        Style(parent.DropDown);   // submenus are separate popups
+        Style((ToolStripDropDownMenu)parent.DropDown);   // submenus are separate popups
         parent.DropDown.Font = Strip.Font;   // DropDownItem boots at the small height; a dense submenu word then cuts off
         //  The parent shows the current choice, or the fallback text when the
         //  setting lies beyond the options.

@@ -22,7 +22,7 @@ static class Updater
     {
         HttpRequestMessage request = new(HttpMethod.Get, url);
         request.Headers.UserAgent.ParseAdd("DesktopRain/" + CurrentText);
-        if (url.StartsWith("https://licence-server.example/", StringComparison.OrdinalIgnoreCase))
+        if (url.StartsWith(Licence.Server, StringComparison.OrdinalIgnoreCase))
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
         return request;
     }
@@ -33,7 +33,7 @@ static class Updater
         string? key = Licence.UpdateKey;
         if (key is null) return null;
 
-        string url = $"https://licence-server.example/v1/{Product}/latest";
+        string url = $"{Licence.Server}v1/{Product}/latest";
         using HttpRequestMessage request = GateRequest(url, key);
         request.Headers.Accept.ParseAdd("application/vnd.github+json");
         using HttpResponseMessage response = await Http.SendAsync(request);
@@ -64,8 +64,8 @@ static class Updater
         using (HttpResponseMessage response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
         {
             response.EnsureSuccessStatusCode();
-            await using Stream source = await response.Content.ReadAsStreamAsync();
-            await using FileStream file = File.Create(download);
+            using Stream source = await response.Content.ReadAsStreamAsync();
+            using FileStream file = File.Create(download);
             await source.CopyToAsync(file);
         }
 

@@ -7,6 +7,11 @@ namespace DesktopRain;
 
 sealed class WeatherSync : IDisposable
 {
+    // DESKTOP_RAIN_WEATHER_SERVER points both services at another server, for example a local
+    // stand-in; unset, the lookups go to Open-Meteo itself.
+    static readonly string? Server = Environment.GetEnvironmentVariable("DESKTOP_RAIN_WEATHER_SERVER") is { Length: > 0 } server
+        ? server.TrimEnd('/') + "/" : null;
+
     // One shared HttpClient rather than a new one per sync.
     static readonly HttpClient Http = CreateClient();
 
@@ -41,7 +46,7 @@ sealed class WeatherSync : IDisposable
         SetStatus($"Looking up “{name}”…");
         try
         {
-            string url = "https://geocoding-api.open-meteo.com/v1/search?name=" +
+            string url = (Server ?? "https://geocoding-api.open-meteo.com/") + "v1/search?name=" +
                          Uri.EscapeDataString(name) + "&count=1&language=en&format=json";
             using JsonDocument doc = JsonDocument.Parse(await Http.GetStringAsync(url));
             if (!doc.RootElement.TryGetProperty("results", out JsonElement results) || results.GetArrayLength() == 0)
@@ -85,8 +90,8 @@ sealed class WeatherSync : IDisposable
         try
         {
             string url = FormattableString.Invariant(
-                $"https://api.open-meteo.com/v1/forecast?latitude={lat:0.####}&longitude={lon:0.####}" +
-                $"&current=weather_code,wind_speed_10m,wind_direction_10m,is_day,temperature_2m&wind_speed_unit=ms");
+                $"{Server ?? "https://api.open-meteo.com/"}v1/forecast?latitude={lat:0.####}&longitude={lon:0.####}") +
+                "&current=weather_code,wind_speed_10m,wind_direction_10m,is_day,temperature_2m&wind_speed_unit=ms";
             using JsonDocument doc = JsonDocument.Parse(await Http.GetStringAsync(url));
             JsonElement now = doc.RootElement.GetProperty("current");
             int code = now.GetProperty("weather_code").GetInt32();
