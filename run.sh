@@ -10,7 +10,8 @@ if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${RAIN_SCREEN:-99}
     Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp &
     sleep 1
+    # Mono's NotifyIcon docks only where a system tray runs.
+    trayer --edge bottom --align right --widthtype pixel --width 120 --heighttype pixel --height 28 &
+    sleep 1
 fi
-# Mono's NotifyIcon docks only where a system tray runs.
-pgrep -x trayer >/dev/null || { trayer --edge bottom --align right --widthtype pixel --width 120 --heighttype pixel --height 28 & sleep 1; }
 exec mono "$out/DesktopRain.exe" "$@"
