@@ -3,7 +3,7 @@ namespace DesktopRain;
 /// <summary>A viewport onto one tall <see cref="GlassPage"/>: the page slides under it with an
 /// eased scroll, driven by the wheel, the <see cref="GlassScrollBar"/> at its right edge and
 /// keyboard focus moving to a row out of sight.</summary>
-internal sealed class GlassScrollView : Control, IAnimated {
+internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 	private readonly GlassScrollBar _bar;
 	private GlassPage? _page;
 	private float _offset, _target;
@@ -48,13 +48,18 @@ internal sealed class GlassScrollView : Control, IAnimated {
 
 	public bool Step(float dt) {
 		if (IsDisposed) return false;
-		if (Motion.Approach(ref _offset, _target, dt, 14f)) Place();
+		if (Motion.Approach(ref _offset, _target, dt, 14f)) {
+			// The page moves by whole pixels, so the last half pixel of the ease is skipped.
+			if (MathF.Abs(_target - _offset) < 0.5f) _offset = _target;
+			Place();
+		}
 		return _offset != _target;
 	}
 
 	private void Place() {
-		if (_page is null) return;
-		_page.Top = -(int)MathF.Round(_offset);
+		int top = -(int)MathF.Round(_offset);
+		if (_page is null || _page.Top == top) return;
+		_page.Top = top;
 		// The sky stays put while the page slides over it, so the page and all on it paint again.
 		_page.Invalidate(true);
 		_bar.Invalidate();
@@ -102,6 +107,28 @@ internal sealed class GlassScrollView : Control, IAnimated {
 		_bar.SetBounds(ClientSize.Width - width, 0, width, ClientSize.Height);
 		ScrollTo(_target, false);
 		base.OnResize(e);
+	}
+
+	// Mono hands the wheel to the focused control, not to the one under the pointer as Windows
+	// does, so while the keyboard is elsewhere (the page list) the view watches for it itself.
+	protected override void OnHandleCreated(EventArgs e) {
+		base.OnHandleCreated(e);
+		Application.AddMessageFilter(this);
+	}
+
+	protected override void OnHandleDestroyed(EventArgs e) {
+		Application.RemoveMessageFilter(this);
+		base.OnHandleDestroyed(e);
+	}
+
+	public bool PreFilterMessage(ref Message m) {
+		const int WM_MOUSEWHEEL = 0x020A;
+		// A wheel aimed at a control inside the view reaches OnMouseWheel the ordinary way.
+		if (m.Msg != WM_MOUSEWHEEL || !Visible || ContainsFocus) return false;
+		if (!RectangleToScreen(ClientRectangle).Contains(Cursor.Position)) return false;
+		int delta = (short)((long)m.WParam >> 16);
+		ScrollBy(-delta / 120f * 96 * S);
+		return true;
 	}
 
 	protected override void OnMouseWheel(MouseEventArgs e) {
