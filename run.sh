@@ -9,9 +9,12 @@ export PATH="$PWD/stubs/bin:$PATH"
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${RAIN_SCREEN:-99}
     Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp &
+    screen=$!
     sleep 1
     # Mono's NotifyIcon docks only where a system tray runs.
     trayer --edge bottom --align right --widthtype pixel --width 120 --heighttype pixel --height 28 &
+    tray=$!
+    trap 'kill $tray $screen' EXIT
     sleep 1
 fi
-exec mono "$out/DesktopRain.exe" "$@"
+mono "$out/DesktopRain.exe" "$@"
