@@ -8,7 +8,7 @@ export LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$PWD/stubs/bin:$PATH"
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${RAIN_SCREEN:-99}
-    Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp &
+    Xvfb "$DISPLAY" -screen 0 1920x1080x24 -nolisten tcp &
     screen=$!
     sleep 1
     # Mono's NotifyIcon docks only where a system tray runs.

@@ -3,7 +3,8 @@
 
 It answers the two requests WeatherSync makes, /v1/search?name=... and
 /v1/forecast?latitude=...&longitude=...&current=..., from weather_places.json beside it: a
-handful of places with their current conditions, which a tester can edit while it runs.
+handful of places with their current conditions, which a tester can edit while it runs (wind
+speed in m/s, the unit WeatherSync asks for; wind direction in degrees the wind comes from).
 is_day is worked out from the sun's height at that place at this moment.
 
     python3 stubs/weather_server.py [port]        (default 8766, on 127.0.0.1)
