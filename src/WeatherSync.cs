@@ -9,7 +9,7 @@ sealed class WeatherSync : IDisposable
 {
     // DESKTOP_RAIN_WEATHER_SERVER points both services at another server, for example a local
     // stand-in; unset, the lookups go to Open-Meteo itself.
-    static readonly string? Server = Environment.GetEnvironmentVariable("DESKTOP_RAIN_WEATHER_SERVER") is { Length: > 0 } server
+    static string? Server => Environment.GetEnvironmentVariable("DESKTOP_RAIN_WEATHER_SERVER") is { Length: > 0 } server
         ? server.TrimEnd('/') + "/" : null;
 
     // One shared HttpClient rather than a new one per sync.
