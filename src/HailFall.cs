@@ -63,12 +63,14 @@ internal sealed class HailFall
         // The counts are rebuilt on every pass; while the loop runs, _lying
         // counts only the stones handled so far, and a landing reads it as such.
         _lying = _airborne = 0;
+        // Stones that lie melt once lying is no longer wanted: the weather changed, even to
+        // sleet, whose pellets never lie, or piling was turned off.
         bool lie = pileUp && !pellets && !stopping;
         for (int i = 0; i < _count; i++)
         {
             ref Stone s = ref _stones[i];
             bool remove = s.Lying
-                ? UpdateLying(ref s, dt, stopping, g)
+                ? UpdateLying(ref s, dt, !lie, g)
                 : UpdateFalling(ref s, dt, wind, bounceOnWindows, lie, margin, g);
             if (remove)
             {
@@ -145,12 +147,12 @@ internal sealed class HailFall
         return false;
     }
 
-    bool UpdateLying(ref Stone s, float dt, bool stopping, ScreenGeometry g)
+    bool UpdateLying(ref Stone s, float dt, bool melt, ScreenGeometry g)
     {
         s.Age += dt;
         // When the weather changes every stone melts within a few seconds,
         // not all at once.
-        if (stopping && s.Life - s.Age > MeltTime + 1.5f)
+        if (melt && s.Life - s.Age > MeltTime + 1.5f)
             s.Life = s.Age + MeltTime + 1.5f * Rand();
 
         int b = g.BucketOf(s.X);
