@@ -107,10 +107,14 @@ internal sealed class GroundWater
             }
             if (drying)
             {
+                // Ice melts more slowly than water dries, so the melt stands as a
+                // puddle until the ice above it has gone, and only then dries.
                 // Shallow water goes a little faster than a linear rate would
                 // take it, so the last film doesn't linger.
-                _water[b] = MathF.Max(0f, _water[b] - Dry * dt * (1f + 0.5f * (1f - _water[b])));
-                _ledgeWater[b] = MathF.Max(0f, _ledgeWater[b] - Dry * dt * 1.5f);
+                if (_glaze[b] <= 0f)
+                    _water[b] = MathF.Max(0f, _water[b] - Dry * dt * (1f + 0.5f * (1f - _water[b])));
+                if (_ledgeGlaze[b] <= 0f)
+                    _ledgeWater[b] = MathF.Max(0f, _ledgeWater[b] - Dry * dt * 1.5f);
             }
             any |= _water[b] > 0f || _glaze[b] > 0f || _ledgeWater[b] > 0f || _ledgeGlaze[b] > 0f;
         }
