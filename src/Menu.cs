@@ -115,6 +115,10 @@ sealed class SwitchMenuItem : GlyphMenuItem
     [System.ComponentModel.DesignerSerializationVisibility(
         System.ComponentModel.DesignerSerializationVisibility.Hidden)]
     public bool IsOn { get; set; }
+
+    // Mono's item hides its popup on every mouse release, past the Closing that keeps the menu
+    // open for a lever; the click has been handled before this.
+    protected override void OnMouseUp(MouseEventArgs e) { if (Type.GetType("Mono.Runtime") is null) base.OnMouseUp(e); }
 }
 
 /// <summary>
@@ -278,7 +282,8 @@ sealed class WeatherBar : ToolStripMenuItem
     int IndexAt(Point p)
     {
         // Returns -1 when the point falls in a margin or gap, which both the hover and the click
-        // code treat as no chip.
+        // code treat as no chip. Mono hands an item its mouse in the strip's coordinates.
+        if (Type.GetType("Mono.Runtime") is not null) p.Offset(-Bounds.X, -Bounds.Y);
         for (int i = 0; i < Choices.Length; i++) if (Chip(i).Contains(p)) return i;
         return -1;
     }
@@ -365,6 +370,6 @@ sealed class WeatherBar : ToolStripMenuItem
             Invalidate();
             Picked?.Invoke(Current);
         }
-        base.OnMouseUp(e);
+        if (Type.GetType("Mono.Runtime") is null) base.OnMouseUp(e);   // Mono's would hide the menu
     }
 }
