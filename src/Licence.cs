@@ -22,9 +22,10 @@ internal static class Licence
 
     /// <summary>
     /// The licence server. DESKTOP_RAIN_LICENCE_SERVER points this and Updater at another one,
-    /// such as a local stand-in; without it the real address stays.
+    /// such as a local stand-in; without it the real address stays. Read at each request, as
+    /// WeatherSync reads its own.
     /// </summary>
-    public static readonly string Server =
+    public static string Server =>
         Environment.GetEnvironmentVariable("DESKTOP_RAIN_LICENCE_SERVER") is { Length: > 0 } server
             ? server.TrimEnd('/') + "/"
             : "https://licence-server.example/";
@@ -55,9 +56,10 @@ internal static class Licence
         using var reg = Registry.CurrentUser.CreateSubKey(KeyPath);
         if (reg.GetValue("TrialStart") is not string started)
             reg.SetValue("TrialStart", started = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
-        // A start that can't be read counts as long ago, so editing it can only end the trial.
+        // A start that can't be read, or one still to come (an edit, or a clock wound back),
+        // counts as long ago, so changing it can only end the trial.
         _trialEnd = (DateTime.TryParse(started, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var start)
-            ? start.ToUniversalTime() : DateTime.MinValue).AddDays(TrialDays);
+            && start.ToUniversalTime() <= DateTime.UtcNow ? start.ToUniversalTime() : DateTime.MinValue).AddDays(TrialDays);
         _revoked = new HashSet<string>(reg.GetValue("Revoked") as string[] ?? []);
         _key = reg.GetValue("Key") as string;
         _id = _key is null ? null : Overlay.LicenceId(_key, PcCode);
