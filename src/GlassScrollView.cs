@@ -1,8 +1,7 @@
 namespace DesktopRain;
 
 /// <summary>A viewport onto one tall <see cref="GlassPage"/>: the page slides under it with an
-/// eased scroll, driven by the wheel, the <see cref="GlassScrollBar"/> at its right edge and
-/// keyboard focus moving to a row out of sight.</summary>
+/// eased scroll, driven by the wheel and the <see cref="GlassScrollBar"/> at its right edge.</summary>
 internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 	private readonly GlassScrollBar _bar;
 	private GlassPage? _page;
@@ -74,10 +73,6 @@ internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 		_offset = Math.Clamp(_offset, 0, Range);
 		_target = Math.Clamp(_target, 0, Range);
 		page.Location = new Point(0, -(int)MathF.Round(_offset));
-		foreach (Control child in page.Controls) {
-			Control row = child;
-			row.Enter += (_, _) => Reveal(row);
-		}
 		Controls.Add(page);
 		_bar.BringToFront();
 		if (old is not null) {
@@ -93,15 +88,6 @@ internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 		Invalidate();
 	}
 
-	/// <summary>Scrolls a control that takes the keyboard into view, with a margin round it.</summary>
-	private void Reveal(Control row) {
-		if (row.Parent != _page) return;
-		int margin = (int)(16 * S);
-		if (row.Top - margin < _target) ScrollTo(row.Top - margin, true);
-		else if (row.Bottom + margin > _target + ClientSize.Height)
-			ScrollTo(row.Bottom + margin - ClientSize.Height, true);
-	}
-
 	protected override void OnResize(EventArgs e) {
 		int width = (int)(14 * S);
 		_bar.SetBounds(ClientSize.Width - width, 0, width, ClientSize.Height);
@@ -109,8 +95,11 @@ internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 		base.OnResize(e);
 	}
 
-	// Mono hands the wheel to the focused control, not to the one under the pointer as Windows
-	// does, so while the keyboard is elsewhere (the page list) the view watches for it itself.
+	// Windows sends the wheel to the control under the pointer, and one that doesn't use it
+	// passes it up to this view. Mono sends it to the focused control instead and passes it up
+	// to every parent as well, so a focused slider would turn under a wheel meant for the page
+	// and the page would scroll under a wheel meant for the slider. So the view routes the wheel
+	// itself, by the pointer, before any control sees it.
 	protected override void OnHandleCreated(EventArgs e) {
 		base.OnHandleCreated(e);
 		Application.AddMessageFilter(this);
@@ -123,19 +112,18 @@ internal sealed class GlassScrollView : Control, IAnimated, IMessageFilter {
 
 	public bool PreFilterMessage(ref Message m) {
 		const int WM_MOUSEWHEEL = 0x020A;
-		// A wheel aimed at a control inside the view reaches OnMouseWheel the ordinary way.
-		if (m.Msg != WM_MOUSEWHEEL || !Visible || ContainsFocus) return false;
-		if (!RectangleToScreen(ClientRectangle).Contains(Cursor.Position)) return false;
-		int delta = (short)((long)m.WParam >> 16);
-		ScrollBy(-delta / 120f * 96 * S);
+		if (m.Msg != WM_MOUSEWHEEL || !Visible) return false;
+		bool over = ClientRectangle.Contains(PointToClient(Cursor.Position));
+		if (!over && !ContainsFocus) return false;
+		// The deepest control under the pointer; only a focused slider there takes the wheel
+		// for itself (the only glass control that does), so there it goes on its way.
+		Control hit = this;
+		while (hit.GetChildAtPoint(hit.PointToClient(Cursor.Position)) is { } child) hit = child;
+		if (hit is GlassSlider { Focused: true }) return false;
+		// One wheel notch of 120 scrolls 96 scaled pixels, as on the scroll bar. A wheel over
+		// the rest of the window, while the keyboard is on the page, is dropped.
+		if (over) ScrollBy(-(short)((long)m.WParam >> 16) / 120f * 96 * S);
 		return true;
-	}
-
-	protected override void OnMouseWheel(MouseEventArgs e) {
-		// One wheel notch of 120 scrolls 96 scaled pixels, as on the scroll bar.
-		ScrollBy(-e.Delta / 120f * 96 * S);
-		if (e is HandledMouseEventArgs handled) handled.Handled = true;
-		base.OnMouseWheel(e);
 	}
 
 	// No WM_ERASEBKGND: the sky is drawn by OnPaint wherever the page does not cover.
