@@ -53,7 +53,20 @@ namespace DesktopRain
 
         extension(Process process)
         {
-            public bool WaitForExit(TimeSpan timeout) => process.WaitForExit((int)timeout.TotalMilliseconds);
+            // Mono waits only for its own children and answers at once for any other process, so
+            // the wait polls whether the process is still there.
+            public bool WaitForExit(TimeSpan timeout)
+            {
+                var until = DateTime.UtcNow + timeout;
+                while (!process.WaitForExit(0))
+                {
+                    try { Process.GetProcessById(process.Id).Dispose(); }
+                    catch (ArgumentException) { return true; }
+                    if (DateTime.UtcNow >= until) return false;
+                    Thread.Sleep(100);
+                }
+                return true;
+            }
         }
 
         extension(Graphics g)
