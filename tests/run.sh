@@ -10,7 +10,7 @@ export LD_LIBRARY_PATH="$PWD/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_
 export PATH="$PWD/stubs/bin:$PATH"
 export DESKTOP_RAIN_DATA="$(mktemp -d)"
 set +e
-xvfb-run -a -s "-screen 0 1920x1080x24" mono "$runner" "$out/DesktopRain.Tests.dll" -noappdomain -xml "$out/results.xml"
+xvfb-run -a -s "-screen 0 1920x1080x24" mono "$runner" "$out/DesktopRain.Tests.dll" -noappdomain -parallel none -xml "$out/results.xml"
 code=$?
 set -e
 # The plain closing line that tells how the run went.
