@@ -135,12 +135,7 @@ internal static class Licence
 
         string? id = Overlay.LicenceId(key, PcCode);
         if (id is null)
-        {
-            // A key whose signature holds for the PC named inside it is real, just not for this one.
-            return (null, MadeFor(key) is { } pc && Overlay.LicenceId(key, pc) is not null
-                ? "This key was made for another PC. Send us this PC's code and we'll make one for it."
-                : "That isn't a Desktop Rain licence key. Paste all of it, from DR1. to the end.");
-        }
+            return (null, "That isn't a Desktop Rain licence key. Paste all of it, from DR1. to the end.");
         if (_revoked.Contains(id))
             return (null, "This key was withdrawn. Message us to sort it out.");
 
@@ -148,22 +143,6 @@ internal static class Licence
             reg.SetValue("Key", key);
         (_key, _id) = (key, id);
         return (id, "");
-    }
-
-    /// <summary>The PC code written inside a key's body, read without trusting it.</summary>
-    static string? MadeFor(string key)
-    {
-        try
-        {
-            var body = key.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            var bytes = Convert.FromBase64String(body.PadRight(body.Length + (4 - body.Length % 4) % 4, '='));
-            using var doc = JsonDocument.Parse(bytes);
-            return doc.RootElement.GetProperty("pc").GetString();
-        }
-        catch (Exception)
-        {
-            return null;
-        }
     }
 
     /// <summary>
@@ -178,9 +157,11 @@ internal static class Licence
             if (!response.IsSuccessStatusCode) return;
             var ids = JsonSerializer.Deserialize<string[]>(await response.Content.ReadAsStringAsync());
             if (ids is null) return;
+            // Ids are only ever added, so no answer can bring a withdrawn key back.
+            HashSet<string> revoked = [.. _revoked, .. ids];
             using (var reg = Registry.CurrentUser.CreateSubKey(KeyPath))
-                reg.SetValue("Revoked", ids, RegistryValueKind.MultiString);
-            _revoked = new HashSet<string>(ids);
+                reg.SetValue("Revoked", revoked.ToArray(), RegistryValueKind.MultiString);
+            _revoked = revoked;
         }
         catch (Exception) { /* offline, or not a list: keep the one we have */ }
     }

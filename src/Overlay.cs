@@ -46,7 +46,7 @@ internal sealed class Overlay : IDisposable
     /// Who a key was signed for, when the signature holds and the key was signed for this
     /// computer; otherwise null.
     /// </summary>
-    internal static string? LicenceId(string key, string pc)
+    internal static string LicenceId(string key, string pc)
     {
         // This decodes base64url: '-' and '_' map back to '+' and '/', and the missing '=' padding
         // is restored before decoding.

@@ -156,15 +156,16 @@ public sealed class LicenceTests : IDisposable
         Assert.Null(Licence.UpdateKey);
         Assert.Equal(DateTime.MinValue, Licence.CurrentGuard()!.Until);
 
-        // A refused, broken or empty answer leaves the list as it was.
-        foreach (var answer in new[] { (403, "refused"), (500, ""), (200, "not a list"), (200, "null") })
+        // A refused, broken or empty answer leaves the list as it was, and one without the id
+        // doesn't take it off.
+        foreach (var answer in new[] { (403, "refused"), (500, ""), (200, "not a list"), (200, "null"), (200, "[]") })
         {
             server.Answer = answer;
             await Licence.RefreshRevocationsAsync();
             Assert.True(Licence.Revoked, answer.ToString());
         }
         Assert.All(server.Asked, path => Assert.Equal("/v1/desktop-rain/revoked", path));
-        Assert.Equal(6, server.Asked.Count);
+        Assert.Equal(7, server.Asked.Count);
 
         // The next start reads the list back, so the overlay's guard still refuses the id.
         Assert.Equal(["order-7", "order-42"], Assert.IsType<string[]>(Get("Revoked")));
