@@ -561,8 +561,8 @@ internal sealed class RainScene
             float hour = t.Hour + t.Minute / 60f + t.Second / 3600f;
             daylight = SmoothStep(5.9f, 7.1f, hour) * (1f - SmoothStep(17.9f, 19.1f, hour));
             golden = MathF.Max(Bell(hour, 6.9f, 0.8f), Bell(hour, 18.1f, 0.8f));
-            // Synced weather's day/night flag overrides the clock.
-            if (s.SyncIsDay is bool known) daylight = known ? MathF.Max(daylight, 0.8f) : MathF.Min(daylight, 0.15f);
+            // Synced weather's day/night flag overrides the clock, but only while it is followed.
+            if (s.WeatherSync && s.SyncIsDay is bool known) daylight = known ? MathF.Max(daylight, 0.8f) : MathF.Min(daylight, 0.15f);
         }
         float k = MathF.Min(1f, dt / 5f);
         _daylight += (daylight - _daylight) * k;        // converges in seconds

@@ -39,7 +39,7 @@ internal sealed class TrayApp : ApplicationContext
         // is only touched on the UI thread.
         _ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         _tray = new NotifyIcon { ContextMenuStrip = _menu.Strip, Visible = true };
-        _tray.MouseClick += (_, e) => { if (e.Button == MouseButtons.Middle) TogglePause(); };
+        _tray.MouseClick += (_, e) => { if (e.Button is MouseButtons.Left or MouseButtons.Middle) TogglePause(); };
         // Clicking a balloon only opens settings when an update or a lock message is likely the
         // cause. Welcome and already-running balloons do nothing.
         _tray.BalloonTipClicked += (_, _) => { if (_pendingUpdate is not null || _locked) OpenSettings(); };

@@ -198,4 +198,32 @@ public sealed class TrayMenuTests : IDisposable
         Assert.True(Accent(true) > 100);
         Assert.Equal(0, Accent(false));
     }
+
+    [Fact]
+    public void ALeftClickOnTheRaindropPausesAndAnotherResumes()
+    {
+        // TrayApp itself, in a trial that starts now, as on a first start.
+        using var reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DesktopRain");
+        var started = reg.GetValue("TrialStart");
+        reg.SetValue("TrialStart", DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
+        var app = new TrayApp(new EventWaitHandle(false, EventResetMode.AutoReset), new EventWaitHandle(false, EventResetMode.AutoReset),
+                              new EventWaitHandle(false, EventResetMode.AutoReset), openSettings: false);
+        try
+        {
+            var tray = (NotifyIcon)typeof(TrayApp).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)!;
+            var clicked = typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            void Click() => clicked.Invoke(tray, [new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)]);
+
+            Click();
+            Assert.Equal("Desktop Rain (paused)", tray.Text);
+            Click();
+            Assert.StartsWith("Desktop Rain: ", tray.Text);
+        }
+        finally
+        {
+            typeof(TrayApp).GetMethod("Exit", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, null);
+            if (started is null) reg.DeleteValue("TrialStart");
+            else reg.SetValue("TrialStart", started);
+        }
+    }
 }

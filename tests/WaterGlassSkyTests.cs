@@ -160,6 +160,7 @@ public class WaterGlassSkyTests
 
         // By day: the synced flag says day, or the time of day is off.
         s.TimeOfDay = true;
+        s.WeatherSync = true;
         s.SyncIsDay = true;
         var frame = Run(new RainScene(2), s, g, 30f, dt: 0.05f);
         Assert.Empty(Of(frame, Kinds.Star));
@@ -168,8 +169,17 @@ public class WaterGlassSkyTests
         s.SyncIsDay = false;
         Assert.Empty(Of(Run(new RainScene(2), s, g, 30f, dt: 0.05f), Kinds.Star));
 
-        // At night: stars over both monitors, one moon on the primary, upright in the north.
+        // A weather picked by hand ends the following, and the clock alone says day or night
+        // again, whatever the last sync said.
         s.TimeOfDay = true;
+        s.WeatherSync = false;
+        int byClock = Of(Run(new RainScene(2), s, g, 30f, dt: 0.05f), Kinds.Star).Length;
+        s.SyncIsDay = true;
+        Assert.Equal(byClock, Of(Run(new RainScene(2), s, g, 30f, dt: 0.05f), Kinds.Star).Length);
+
+        // At night: stars over both monitors, one moon on the primary, upright in the north.
+        s.WeatherSync = true;
+        s.SyncIsDay = false;
         var scene = new RainScene(2);
         frame = Run(scene, s, g, 30f, dt: 0.05f);
         var stars = Of(frame, Kinds.Star);
