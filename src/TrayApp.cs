@@ -266,7 +266,7 @@ internal sealed class TrayApp : ApplicationContext
     }
 
     // Mono's shell execute fails on links, so there the desktop's opener gets the link itself.
-    static void OpenLink(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+    static void OpenLink(string url) => Process.Start(Type.GetType("Mono.Runtime") is not null
         ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url) { UseShellExecute = true });
 
     void Commit()

@@ -3,7 +3,6 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
 namespace System.Windows.Forms
@@ -101,20 +100,10 @@ namespace DesktopRain
             return path;
         }
 
-        // Mono's text box draws no cue text, so the placeholder is only kept, as .NET keeps it.
-        static readonly ConditionalWeakTable<TextBox, string> Placeholders = new();
-
         extension(TextBox box)
         {
-            public string PlaceholderText
-            {
-                get => Placeholders.TryGetValue(box, out var text) ? text : "";
-                set
-                {
-                    Placeholders.Remove(box);
-                    Placeholders.Add(box, value);
-                }
-            }
+            // Mono's text box draws no cue text, so the placeholder is dropped.
+            public string PlaceholderText { set { } }
         }
 
         static readonly Lazy<int> ScreenDpi = new(() =>

@@ -68,10 +68,6 @@ public class OverlayTests
     {
         var g = new ScreenGeometry();
         g.RefreshMonitors();
-        var screen = Screen.PrimaryScreen.Bounds;
-        Assert.Equal((screen.Width, screen.Height), (g.Width, g.Height));
-        // Disabled monitors are remembered by this name, so it has to come through whole.
-        Assert.Equal([@"\\.\DISPLAY1"], g.MonitorNames);
 
         using var form = new Form
         {

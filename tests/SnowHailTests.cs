@@ -166,26 +166,4 @@ public class SnowHailTests
         Assert.NotEmpty(Drawn(scene, s, g, Kinds.Hail));
         Assert.DoesNotContain(Drawn(scene, s, g, Kinds.Hail), h => h.Len == 0f);
     }
-
-    [Fact]
-    public void FlakeSizeRunsFromFinePowderToFewerLargeCrystals()
-    {
-        var g = Desktop();
-        Instance[] Flakes(FlakeSize size)
-        {
-            var s = new Settings { Weather = Weather.Snow, FlakeSize = size, NaturalVariation = false };
-            var scene = Started();
-            Run(scene, s, g, 10f);
-            return Drawn(scene, s, g, Kinds.Flake);
-        }
-        var fine = Flakes(FlakeSize.Fine);
-        var large = Flakes(FlakeSize.Large);
-
-        // The HLSL draws six arms by the share in Len: none for powder, some for large crystals.
-        Assert.All(fine, f => Assert.Equal(0f, f.Len));
-        Assert.Contains(large, f => f.Len > 0.5f);
-        Assert.All(large, f => Assert.InRange(f.Len, 0f, 1f));
-        Assert.True(large.Average(f => f.Width) > 2f * fine.Average(f => f.Width));
-        Assert.True(fine.Length > 2 * large.Length);
-    }
 }

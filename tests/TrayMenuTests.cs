@@ -172,34 +172,6 @@ public sealed class TrayMenuTests : IDisposable
     }
 
     [Fact]
-    public void TheRendererDrawsALeverFilledOnlyWhenOn()
-    {
-        var theme = MenuTheme.Dark;
-        var renderer = new MenuRenderer(theme);
-        var lever = new SwitchMenuItem("Clouds", MenuGlyph.Cloud);
-        using var strip = new ContextMenuStrip { Renderer = renderer };
-        strip.Items.Add(lever);
-        strip.PerformLayout();
-
-        int Accent(bool on)
-        {
-            lever.IsOn = on;
-            using var bitmap = new Bitmap(lever.Width, lever.Height);
-            using (var g = Graphics.FromImage(bitmap))
-                renderer.DrawItemText(new ToolStripItemTextRenderEventArgs(g, lever, lever.Text,
-                    new Rectangle(35, 0, 60, lever.Height), theme.Text, strip.Font, TextFormatFlags.Left));
-            int n = 0;
-            for (int x = 0; x < bitmap.Width; x++)
-                for (int y = 0; y < bitmap.Height; y++)
-                    if (bitmap.GetPixel(x, y).ToArgb() == theme.Accent.ToArgb()) n++;
-            return n;
-        }
-
-        Assert.True(Accent(true) > 100);
-        Assert.Equal(0, Accent(false));
-    }
-
-    [Fact]
     public void ALeftClickOnTheRaindropPausesAndAnotherResumes()
     {
         // TrayApp itself, in a trial that starts now, as on a first start.

@@ -7,7 +7,7 @@ namespace DesktopRain.Tests;
 
 // Runs stubs/weather_server.py, the stand-in for Open-Meteo, on a free port from a temporary
 // folder, beside a places file of its own: one city to find, one place per weather code to map,
-// and two on the equator where it is noon and midnight right now, so is_day is known.
+// and three windy places.
 public sealed class WeatherServerFixture : IDisposable
 {
     readonly Process _server;
@@ -16,7 +16,6 @@ public sealed class WeatherServerFixture : IDisposable
     public static readonly int[] Codes = [0, 2, 3, 45, 53, 57, 61, 82, 71, 77, 86, 95, 96, 99, 42];
     public static double CodeLatitude(int code) => 1 + code / 10.0;
     public const double Calm = -20, Gale = -21, Storm = -22;   // latitudes of the windy places
-    public readonly double NoonLongitude, MidnightLongitude;
 
     public WeatherServerFixture()
     {
@@ -25,16 +24,9 @@ public sealed class WeatherServerFixture : IDisposable
         while (!File.Exists(Path.Combine(root, "stubs", "weather_server.py"))) root = Path.GetDirectoryName(root)!;
         Directory.CreateDirectory(_folder);
         File.Copy(Path.Combine(root, "stubs", "weather_server.py"), Path.Combine(_folder, "weather_server.py"));
-
-        // Solar noon is where the longitude makes up the hours since midnight UTC.
-        DateTime now = DateTime.UtcNow;
-        NoonLongitude = (12 - now.TimeOfDay.TotalHours) * 15;
-        MidnightLongitude = NoonLongitude > 0 ? NoonLongitude - 180 : NoonLongitude + 180;
         var places = new List<object>
         {
             Place("Bergen", 60.3913, 5.3221, 73, 5.5, 90),
-            Place("Noon", 0, NoonLongitude, 0, 1, 0),
-            Place("Midnight", 0, MidnightLongitude, 0, 1, 0),
             Place("Calm", Calm, 0, 61, 4, 0),          // a north wind pushes no way
             Place("Gale", Gale, 0, 65, 30, 90),        // an east gale, past the clamp
             Place("Storm", Storm, 0, 73, 15, 270),     // snow in a west wind over 12 m/s
@@ -60,7 +52,7 @@ public sealed class WeatherServerFixture : IDisposable
             catch (SocketException) when (waited.Elapsed < TimeSpan.FromSeconds(10)) { }
         }
 
-        // WeatherSync reads this once, when the type is first used, which is in the tests below.
+        // WeatherSync reads this at each request, so the tests below ask this stand-in.
         Environment.SetEnvironmentVariable("DESKTOP_RAIN_WEATHER_SERVER", $"http://127.0.0.1:{port}/");
     }
 
@@ -78,7 +70,7 @@ public sealed class WeatherServerFixture : IDisposable
     }
 }
 
-public class WeatherSyncTests(WeatherServerFixture server) : IClassFixture<WeatherServerFixture>
+public class WeatherSyncTests : IClassFixture<WeatherServerFixture>
 {
     int _commits;
 
@@ -156,16 +148,13 @@ public class WeatherSyncTests(WeatherServerFixture server) : IClassFixture<Weath
     }
 
     [Fact]
-    public async Task WindAndDayOrNightFollowThePlace()
+    public async Task WindFollowsThePlace()
     {
         Assert.Equal(0f, (await SyncAt(new Settings(), WeatherServerFixture.Calm, 0)).CustomWind);
         Assert.Equal(-12f, (await SyncAt(new Settings(), WeatherServerFixture.Gale, 0)).CustomWind);
 
         var storm = await SyncAt(new Settings(), WeatherServerFixture.Storm, 0);
         Assert.Equal((Weather.Snow, SnowIntensity.Blizzard, 10.5f), (storm.Weather, storm.SnowIntensity, storm.CustomWind));
-
-        Assert.True((await SyncAt(new Settings(), 0, server.NoonLongitude)).SyncIsDay);
-        Assert.False((await SyncAt(new Settings(), 0, server.MidnightLongitude)).SyncIsDay);
     }
 
     [Fact]

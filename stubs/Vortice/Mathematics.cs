@@ -1,17 +1,14 @@
 // Stand-in for the Vortice Direct3D 11 / DXGI / DirectComposition bindings, which these machines
-// lack: the two Vortice.Mathematics values the renderer passes to the device context.
+// lack: the two Vortice.Mathematics values the renderer passes to the device context, which
+// draws nothing and so reads neither.
 namespace Vortice.Mathematics;
 
-internal readonly struct Color4(float r, float g, float b, float a)
+internal readonly struct Color4
 {
-    public float R { get; } = r;
-    public float G { get; } = g;
-    public float B { get; } = b;
-    public float A { get; } = a;
+    public Color4(float r, float g, float b, float a) { }
 }
 
-internal readonly struct Viewport(float width, float height)
+internal readonly struct Viewport
 {
-    public float Width { get; } = width;
-    public float Height { get; } = height;
+    public Viewport(float width, float height) { }
 }
