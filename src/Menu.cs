@@ -1,4 +1,5 @@
 using System.Drawing.Drawing2D;
+using System.Reflection;
 using Microsoft.Win32;
 
 namespace DesktopRain;
@@ -118,7 +119,30 @@ sealed class SwitchMenuItem : GlyphMenuItem
 
     // Mono's item hides its popup on every mouse release, past the Closing that keeps the menu
     // open for a lever; the click has been handled before this.
-    protected override void OnMouseUp(MouseEventArgs e) { if (Type.GetType("Mono.Runtime") is null) base.OnMouseUp(e); }
+    protected override void OnMouseUp(MouseEventArgs e)
+    {
+        if (Type.GetType("Mono.Runtime") is null) base.OnMouseUp(e);
+        else KeptOpen.TakeKeyboard(Owner);
+    }
+}
+
+/// <summary>
+/// The Mono adaptation shared by the lever and the weather bar, whose clicks keep the menu open.
+/// </summary>
+static class KeptOpen
+{
+    // Mono lets go of the keyboard on an item click (ToolStrip.OnItemClicked, then the Dismiss that
+    // raises Closing) even when Closing cancels the close, and without the keyboard neither Escape
+    // nor a click elsewhere reaches the menu left open. Mono has no public way to take it back, so
+    // the internal call its own Show makes is used; a Mono without that method changes nothing.
+    static readonly MethodInfo? SetActiveToolStrip = typeof(ToolStripManager).GetMethod(
+        "SetActiveToolStrip", BindingFlags.Static | BindingFlags.NonPublic);
+
+    /// <summary>Hands the keyboard back to a menu that a click left open.</summary>
+    public static void TakeKeyboard(ToolStrip? menu)
+    {
+        if (menu is { Visible: true }) SetActiveToolStrip?.Invoke(null, new object[] { menu, false });
+    }
 }
 
 /// <summary>
@@ -371,5 +395,6 @@ sealed class WeatherBar : ToolStripMenuItem
             Picked?.Invoke(Current);
         }
         if (Type.GetType("Mono.Runtime") is null) base.OnMouseUp(e);   // Mono's would hide the menu
+        else KeptOpen.TakeKeyboard(Owner);
     }
 }
