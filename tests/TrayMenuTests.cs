@@ -175,9 +175,15 @@ public sealed class TrayMenuTests : IDisposable
     public void ALeftClickOnTheRaindropPausesAndAnotherResumes()
     {
         // TrayApp itself, in a trial that starts now, as on a first start.
-        using var reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DesktopRain");
-        var started = reg.GetValue("TrialStart");
-        reg.SetValue("TrialStart", DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
+        object? TrialStart(object? start)
+        {
+            using var reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DesktopRain");
+            var was = reg.GetValue("TrialStart");
+            if (start is null) reg.DeleteValue("TrialStart", throwOnMissingValue: false);
+            else reg.SetValue("TrialStart", start);
+            return was;
+        }
+        var started = TrialStart(DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
         var app = new TrayApp(new EventWaitHandle(false, EventResetMode.AutoReset), new EventWaitHandle(false, EventResetMode.AutoReset),
                               new EventWaitHandle(false, EventResetMode.AutoReset), openSettings: false);
         try
@@ -194,8 +200,7 @@ public sealed class TrayMenuTests : IDisposable
         finally
         {
             typeof(TrayApp).GetMethod("Exit", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, null);
-            if (started is null) reg.DeleteValue("TrialStart");
-            else reg.SetValue("TrialStart", started);
+            TrialStart(started);
         }
     }
 }
