@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Win32;
 
 namespace DesktopRain.Tests;
@@ -202,5 +203,20 @@ public sealed class InstallTests : IDisposable
         Assert.True(first.Unavailable);
         first.Enable(false);
         Assert.False(first.Unavailable);
+    }
+
+    [Fact]
+    public void HotkeyPressedOnTheDisplayRunsTheAction()
+    {
+        var pressed = false;
+        using var hotkey = new Hotkey(() => pressed = true);
+        hotkey.Enable(true);
+
+        // A real press on the test's X display, from outside the process as another app's would be.
+        using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", "key ctrl+alt+r") { UseShellExecute = false })!)
+            xdotool.WaitForExit();
+        for (var waited = Stopwatch.StartNew(); !pressed && waited.Elapsed < TimeSpan.FromSeconds(5); Thread.Sleep(10))
+            Application.DoEvents();
+        Assert.True(pressed);
     }
 }

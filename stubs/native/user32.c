@@ -7,10 +7,12 @@
  * here as plain records that nothing else sees, so the overlay never shows up among the windows
  * it rains on. With no display every question is answered with "nothing".
  */
+#include <X11/XKBlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <errno.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -73,12 +75,18 @@ static Display *dpy;
 static int dpy_tried;
 static Atom wm_state, net_wm_pid, net_active_window;
 static int (*other_errors)(Display *, XErrorEvent *);
+static Display *hotkey_dpy;
+static volatile int hotkey_refused;
 
 /* A window can vanish between listing and asking; on our connection that is just "no answer",
- * while errors on any other connection (Mono's own) go to whoever handled them before. */
+ * while errors on any other connection (Mono's own) go to whoever handled them before. The
+ * hotkey's connection (see RegisterHotKey) is ours too, and there a BadAccess means another
+ * client already grabbed the keys. */
 static int on_error(Display *d, XErrorEvent *e)
 {
-    if (d == dpy)
+    if (d == hotkey_dpy && e->error_code == BadAccess)
+        hotkey_refused = 1;
+    if (d == dpy || d == hotkey_dpy)
         return 0;
     return other_errors ? other_errors(d, e) : 0;
 }
@@ -326,28 +334,97 @@ BOOL SystemParametersInfoA(uint32_t action, uint32_t param, void *value, uint32_
     return 1;
 }
 
-/* ---- Hotkeys: held per process, never delivered, since there is no keyboard hook here ---- */
+/* ---- The hotkey: grabbed on the X display and posted to its window as WM_HOTKEY ---- */
 
-typedef struct { HANDLE hwnd; int id; uint32_t mods, vk; int used; } HotKey;
-static HotKey hotkeys[32];
+/* One hotkey, as the program registers no more. Its grab lives on a connection of its own, read
+ * by a thread that turns each press into the ClientMessage Mono's driver posts as a message to
+ * the window it names (a control's handle is its X window). Xlib wants one thread at a time on a
+ * connection: RegisterHotKey uses it until the thread starts, then only the thread does until
+ * UnregisterHotKey has joined it and closes it. */
+typedef struct {
+    HANDLE hwnd;
+    int id;
+    uint32_t mods, vk;
+    Atom post;
+    pthread_t thread;
+    volatile int stop;
+} HotKey;
+static HotKey hotkey;
+
+static void *hotkey_thread(void *arg)
+{
+    Display *d = arg;
+    struct pollfd p = { ConnectionNumber(d), POLLIN, 0 };
+    int held = 0;
+    /* Wakes every tenth of a second to see whether UnregisterHotKey wants it to stop. */
+    while (!hotkey.stop) {
+        if (!XPending(d)) {
+            poll(&p, 1, 100);
+            continue;
+        }
+        XEvent e;
+        XNextEvent(d, &e);
+        /* With detectable auto-repeat a held key repeats presses alone, so skipping presses
+         * until its release makes MOD_NOREPEAT one message per hold. */
+        if (e.type == KeyRelease)
+            held = 0;
+        else if (e.type == KeyPress && !(held && (hotkey.mods & MOD_NOREPEAT))) {
+            held = 1;
+            XEvent m = { .xclient = { .type = ClientMessage, .window = (Window)hotkey.hwnd,
+                                      .message_type = hotkey.post, .format = 32,
+                                      .data.l = { hotkey.hwnd, 0x0312 /* WM_HOTKEY */, hotkey.id,
+                                                  (long)(hotkey.vk << 16 | (hotkey.mods & ~MOD_NOREPEAT)) } } };
+            /* An empty event mask sends it to the client that made the window: the program. */
+            XSendEvent(d, (Window)hotkey.hwnd, False, 0, &m);
+            XFlush(d);
+        }
+    }
+    return NULL;
+}
 
 BOOL RegisterHotKey(HANDLE hwnd, int id, uint32_t mods, uint32_t vk)
 {
-    BOOL ok = 0;
     pthread_mutex_lock(&lock);
-    mods &= ~MOD_NOREPEAT;
-    int held = 0, slot = -1;
-    for (int i = 0; i < 32; i++) {
-        if (hotkeys[i].used && hotkeys[i].mods == mods && hotkeys[i].vk == vk)
-            held = 1;
-        if (!hotkeys[i].used && slot < 0)
-            slot = i;
-    }
-    if (held || slot < 0)
+    if (hotkey_dpy) {
         errno = ERROR_HOTKEY_ALREADY_REGISTERED;
-    else {
-        hotkeys[slot] = (HotKey){ hwnd, id, mods, vk, 1 };
-        ok = 1;
+        pthread_mutex_unlock(&lock);
+        return 0;
+    }
+    hotkey_refused = 0;
+    hotkey_dpy = display() ? XOpenDisplay(NULL) : NULL;
+    /* Mono puts in its own error handler when it starts, perhaps after display() put in ours, so
+     * ours goes back in front: it is what hears that the grab was refused. */
+    int (*was)(Display *, XErrorEvent *) = XSetErrorHandler(on_error);
+    if (was != on_error)
+        other_errors = was;
+    /* A letter's or digit's virtual-key code is its capital, and its keysym the lower case. */
+    KeyCode code = hotkey_dpy ? XKeysymToKeycode(hotkey_dpy, vk >= 'A' && vk <= 'Z' ? vk + 32 : vk) : 0;
+    if (code) {
+        /* MOD_ALT, MOD_CONTROL, MOD_SHIFT and MOD_WIN, as X modifiers. */
+        unsigned int x = (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0)
+                       | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? Mod4Mask : 0);
+        /* Caps Lock and Num Lock (Mod2) count as modifiers to X, so each way they can be set
+         * takes a grab of its own. */
+        unsigned int locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+        for (int i = 0; i < 4; i++)
+            XGrabKey(hotkey_dpy, code, x | locks[i], DefaultRootWindow(hotkey_dpy), True,
+                     GrabModeAsync, GrabModeAsync);
+        XkbSetDetectableAutoRepeat(hotkey_dpy, True, NULL);
+        /* Waits for the grabs' answers: another client holding the keys refuses with BadAccess. */
+        XSync(hotkey_dpy, False);
+    }
+    BOOL ok = code && !hotkey_refused;
+    if (ok) {
+        hotkey = (HotKey){ .hwnd = hwnd, .id = id, .mods = mods, .vk = vk,
+                           .post = XInternAtom(hotkey_dpy, "_SWF_PostMessageAtom", False) };
+        ok = pthread_create(&hotkey.thread, NULL, hotkey_thread, hotkey_dpy) == 0;
+    }
+    if (!ok) {
+        /* Closing the connection lets go of any grabs that did succeed. */
+        if (hotkey_dpy)
+            XCloseDisplay(hotkey_dpy);
+        hotkey_dpy = NULL;
+        errno = ERROR_HOTKEY_ALREADY_REGISTERED;
     }
     pthread_mutex_unlock(&lock);
     return ok;
@@ -355,12 +432,14 @@ BOOL RegisterHotKey(HANDLE hwnd, int id, uint32_t mods, uint32_t vk)
 
 BOOL UnregisterHotKey(HANDLE hwnd, int id)
 {
-    BOOL ok = 0;
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < 32 && !ok; i++)
-        if (hotkeys[i].used && hotkeys[i].hwnd == hwnd && hotkeys[i].id == id)
-            hotkeys[i].used = 0, ok = 1;
-    if (!ok)
+    BOOL ok = hotkey_dpy && hotkey.hwnd == hwnd && hotkey.id == id;
+    if (ok) {
+        hotkey.stop = 1;
+        pthread_join(hotkey.thread, NULL);
+        XCloseDisplay(hotkey_dpy);
+        hotkey_dpy = NULL;
+    } else
         errno = ERROR_HOTKEY_NOT_REGISTERED;
     pthread_mutex_unlock(&lock);
     return ok;
