@@ -449,19 +449,15 @@ BOOL UnregisterHotKey(HANDLE hwnd, int id)
 
 int GetSystemMetrics(int index)
 {
-    int w = 0, h = 0, have;
+    int w = 0, h = 0;
     pthread_mutex_lock(&lock);
-    have = screen_size(&w, &h);
+    screen_size(&w, &h);
     pthread_mutex_unlock(&lock);
     switch (index) {
-    case 0:  /* SM_CXSCREEN */
     case 78: /* SM_CXVIRTUALSCREEN */
         return w;
-    case 1:  /* SM_CYSCREEN */
     case 79: /* SM_CYVIRTUALSCREEN */
         return h;
-    case 80: /* SM_CMONITORS */
-        return have;
     default: /* SM_XVIRTUALSCREEN and SM_YVIRTUALSCREEN are 0: the X screen starts there */
         return 0;
     }
