@@ -19,8 +19,7 @@ if [ -z "$DISPLAY" ]; then
     trap 'kill $program $tray $screen 2>/dev/null' EXIT
     trap 'exit' INT TERM
     sleep 1
-fi
-if [ -z "$screen" ]; then
+else
     exec mono "$out/DesktopRain.exe" "$@"
 fi
 mono "$out/DesktopRain.exe" "$@" &
