@@ -52,9 +52,9 @@ internal sealed class LeafFall
         }
 
         float margin = 0.05f * g.Width;
-        // The counts are rebuilt on every pass. While the loop runs, _lying counts only the leaves
-        // handled so far, and Land reads it as such.
-        _lying = _airborne = 0;
+        // The counts are rebuilt on every pass into locals, so while the loop runs _lying still
+        // holds the last pass's total, which Land reads and adds its landings to.
+        int lying = 0, airborne = 0;
         for (int i = 0; i < _count; i++)
         {
             ref Leaf f = ref _leaves[i];
@@ -68,8 +68,10 @@ internal sealed class LeafFall
                 _leaves[i--] = _leaves[--_count];
                 continue;
             }
-            if (f.Lying) _lying++; else _airborne++;
+            if (f.Lying) lying++; else airborne++;
         }
+        _lying = lying;
+        _airborne = airborne;
     }
 
     bool UpdateFalling(ref Leaf f, float dt, float wind, bool clearing,
@@ -156,11 +158,11 @@ internal sealed class LeafFall
         f.Y = surface - f.Size * MathF.Abs(f.Face) * 0.35f - Rand() * 1.5f * g.Scale;
         f.Tumble = 0f;
         f.Age = 0f;
-        // Land reads _lying partway through the pass, so the MaxLying limit is checked against the
-        // leaves counted so far, not the full total.
+        // The MaxLying limit is checked against every leaf lying, whatever its slot.
         f.Life = !clearing && _lying < MaxLying
             ? 40f + 50f * Rand()     // 40 to 90 s
             : 2f + 2f * Rand();      // 2 to 4 s while clearing or when too many lie
+        _lying++;
     }
 
     bool UpdateLying(ref Leaf f, float dt, float wind, bool clearing, float margin, ScreenGeometry g)
