@@ -97,7 +97,9 @@ internal sealed class GlassButton : GlassControl {
 		DrawText(g, Text, Font, new Rectangle(x, 0, Width - x, Height),
 			text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter |
 			TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
-		PaintFocus(g, button, r);
+		// The button fills the control, so its ring goes just inside the edge; PaintFocus's 3 px
+		// outside the shape would put it wholly outside the bounds, where it is clipped away.
+		PaintFocus(g, RectangleF.Inflate(button, -5 * s, -5 * s), r - 5 * s);
 	}
 
 	/// <summary>Activates as if clicked (no-op while disabled).</summary>
