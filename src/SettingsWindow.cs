@@ -131,6 +131,7 @@ sealed class SettingsWindow : Form, IGlassHost
 	{
 		base.OnHandleCreated(e);
 		ApplyCaption();
+		Refresh();   // catches up with a status change dropped while there was no handle
 	}
 
 	// Gives the caption and border the theme's colours. The handle doesn't exist yet when
@@ -178,8 +179,9 @@ sealed class SettingsWindow : Form, IGlassHost
 	// The live weather's status can change from another thread.
 	void OnSyncStatus()
 	{
-		// The status event can arrive after the window has closed.
-		if (IsDisposed) return;
+		// The status event can arrive after the window has closed, or before its handle exists,
+		// when InvokeRequired can't tell another thread; creating the handle refreshes instead.
+		if (IsDisposed || !IsHandleCreated) return;
 		// Refresh touches controls, so a call from another thread is posted to the window's own
 		// thread rather than run there.
 		if (InvokeRequired) BeginInvoke(Refresh);
@@ -978,7 +980,8 @@ sealed class SettingsWindow : Form, IGlassHost
 					// so the setting is replaced as a whole.
 					var disabled = new List<string>(_s.DisabledMonitors);
 					if (on) disabled.Remove(name);
-					else if (disabled.Count + 1 < monitors.Count) disabled.Add(name);   // never every screen
+					// Only connected screens count, not those kept switched off while unplugged.
+					else if (disabled.Count(n => monitors.Any(m => m.Name == n)) + 1 < monitors.Count) disabled.Add(name);   // never every screen
 					_s.DisabledMonitors = disabled.ToArray();
 				});
 		}

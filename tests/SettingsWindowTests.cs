@@ -104,6 +104,32 @@ public sealed class SettingsWindowTests : IDisposable
 
         Named<GlassSwitch>("Display 2  ·  1280×1024").Toggle();
         Assert.Empty(_commits[^1].DisabledMonitors);
+
+        // A display switched off and since unplugged doesn't count toward the limit.
+        _s.DisabledMonitors = [@"\\.\DISPLAY3"];
+        Named<GlassSwitch>("Display 2  ·  1280×1024").Toggle();
+        Assert.Equal([@"\\.\DISPLAY3", @"\\.\DISPLAY2"], _commits[^1].DisabledMonitors);
+    }
+
+    [Fact]
+    public void AButtonFocusedAfterTheKeyboardIsUsedShowsItsRing()
+    {
+        var pause = _window.Controls.OfType<GlassButton>().Single();
+        Bitmap Drawn()
+        {
+            var bitmap = new Bitmap(pause.Width, pause.Height);
+            pause.DrawToBitmap(bitmap, new Rectangle(Point.Empty, pause.Size));
+            return bitmap;
+        }
+        using var plain = Drawn();
+        // Tab turns the keyboard cues on, so the button draws its ring once it has focus again.
+        var tab = Message.Create(pause.Handle, 0x0100, (IntPtr)(int)Keys.Tab, IntPtr.Zero);
+        Assert.True(pause.PreProcessMessage(ref tab));
+        pause.Focus();
+        Pump();
+        using var ringed = Drawn();
+        // The ring runs along the edges, not only round the corners.
+        Assert.Contains(Enumerable.Range(0, pause.Height), y => plain.GetPixel(pause.Width / 2, y) != ringed.GetPixel(pause.Width / 2, y));
     }
 
     [Fact]
