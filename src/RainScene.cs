@@ -607,7 +607,8 @@ internal sealed class RainScene
         float workH = g.WorkRects[m].W;                // bottom of the work area
         float height = 0.85f * (r.W - r.Y);
         float x = r.X + (r.Z - r.X) * (0.3f + 0.4f * Rand());
-        // Packed as centre x, top y, height and base y for the rainbow instance in Build.
+        // Packed as centre x, centre y, radius and base y for the rainbow instance in Build; the
+        // centre lies below the base, so only the top of the bow rises above it.
         _rainbow = new(x, workH + height * (0.22f * 1f), height, workH);
         _rainbowAge = 0;
         _rainbowLife = 50f + 40f * Rand();
