@@ -15,7 +15,7 @@ internal sealed partial class RainRenderer : IDisposable
     /// The most instances one frame can draw. The vertex buffer is sized for exactly this many, and
     /// Draw drops any instances beyond it.
     /// </summary>
-    public const int Capacity = 54254;
+    public const int Capacity = RainScene.MaxInstances;
 
     /// <summary>
     /// One HLSL source serves four entry points: VSMain, PSMain, PSCloudLayer and PSFrostLayer. The
@@ -838,8 +838,8 @@ internal sealed partial class RainRenderer : IDisposable
     {
         // Any instances past Capacity are dropped. The cloud, frost and bolt runs are then
         // resolved against the clipped count, not the full list.
-        var spans = scene.Instances;
-        int count = Math.Min(spans.Length, Capacity);
+        var instances = scene.Instances;
+        int count = Math.Min(instances.Length, Capacity);
         // The target is cleared before the early return, so a frame with no instances comes out
         // fully transparent rather than keeping the last picture.
         Clear(target);
@@ -849,7 +849,7 @@ internal sealed partial class RainRenderer : IDisposable
         // instances without a stall. The old contents are gone, so only the first count instances
         // are valid.
         var mapped = Context.Map(_instances, MapMode.WriteDiscard);
-        spans.Slice(0, count).CopyTo(new Span<Instance>((void*)mapped.DataPointer, count));
+        instances.Slice(0, count).CopyTo(new Span<Instance>((void*)mapped.DataPointer, count));
         Context.Unmap(_instances, 0);
 
         Context.OMSetBlendState(_blend);
@@ -896,7 +896,7 @@ internal sealed partial class RainRenderer : IDisposable
             // Frost grows and melts slowly, so it's only redrawn when the layer has no picture yet
             // (a resize), when the number of its quads has changed, or once its growth has moved on
             // by a noticeable step.
-            float amount = spans[frostStart].Len;
+            float amount = instances[frostStart].Len;
             // The first frost quad's length carries the growth amount, which Frost reads as p.x. A
             // change of more than 0.004 triggers a redraw. Smaller changes keep the previous
             // picture, and the differences accumulate until one crosses the threshold.

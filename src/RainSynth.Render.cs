@@ -6,7 +6,7 @@ internal partial class RainSynth
     public void Render(Span<short> output)
     {
         // Interleaved L,R: an odd trailing sample is left untouched.
-        int frames = output.Length / 2;
+        int frames = output.Length / Channels;
         // Controls are smoothed once per buffer, so this step scales with buffer length.
         float dt = (float)frames / SampleRate;
 
@@ -54,8 +54,8 @@ internal partial class RainSynth
             }
 
             float gain = _gain * _volume;
-            output[2 * frame] = Pcm((Sample(_channels[0], hiss, body, tickChance, plinkChance, hailChance, wind, svf) + thunderL) * gain);
-            output[2 * frame + 1] = Pcm((Sample(_channels[1], hiss, body, tickChance, plinkChance, hailChance, wind, svf) + thunderR) * gain);
+            output[Channels * frame] = Pcm((Sample(_channels[0], hiss, body, tickChance, plinkChance, hailChance, wind, svf) + thunderL) * gain);
+            output[Channels * frame + 1] = Pcm((Sample(_channels[1], hiss, body, tickChance, plinkChance, hailChance, wind, svf) + thunderR) * gain);
         }
 
         // Removal is deferred until after the loop because the list is enumerated per sample.
@@ -66,27 +66,27 @@ internal partial class RainSynth
     private float Sample(Channel c, float hiss, float body, float tickChance, float plinkChance,
         float hailChance, float wind, float svf)
     {
-        float texture = White();
+        float white = White();
         // Pink noise: three one-pole filters plus a little of the white.
-        c.B0 = 0.99765f * c.B0 + texture * 0.099046f;
-        c.B1 = 0.963f * c.B1 + texture * 0.2965164f;
-        c.B2 = 0.57f * c.B2 + texture * 1.0526913f;
-        float pink = c.B0 + c.B1 + c.B2 + texture * 0.1848f;
+        c.B0 = 0.99765f * c.B0 + white * 0.099046f;
+        c.B1 = 0.963f * c.B1 + white * 0.2965164f;
+        c.B2 = 0.57f * c.B2 + white * 1.0526913f;
+        float pink = c.B0 + c.B1 + c.B2 + white * 0.1848f;
         // Hiss: highpassed at 350 Hz, then lowpassed at the surface's cutoff.
         c.Hp = HpCoef * (c.Hp + pink - c.HpPrev);
         c.HpPrev = pink;
         c.Lp += _lpCoef * (c.Hp - c.Lp);
-        float irregularity = c.Lp * hiss;
+        float mix = c.Lp * hiss;
 
         // Body: white noise lowpassed twice at 600 Hz.
-        float bs = White();
-        c.Body1 += BodyLpCoef * (bs - c.Body1);
+        float bodyNoise = White();
+        c.Body1 += BodyLpCoef * (bodyNoise - c.Body1);
         c.Body2 += BodyLpCoef * (c.Body1 - c.Body2);
 
         // Then highpassed at 120 Hz.
         c.BodyHp = BodyHpCoef * (c.BodyHp + c.Body2 - c.BodyPrev);
         c.BodyPrev = c.Body2;
-        irregularity += c.BodyHp * body;
+        mix += c.BodyHp * body;
 
         // Tick / thud: the drop impacts.
         if (Rand() < tickChance && c.Voices < MaxVoices)
@@ -107,7 +107,7 @@ internal partial class RainSynth
             float decay = c.Decay[k];
             c.Re[k] = (re * c.Cos[k] - imaginary * c.Sin[k]) * decay;
             c.Im[k] = (re * c.Sin[k] + imaginary * c.Cos[k]) * decay;
-            irregularity += c.Im[k];                          // imaginary part = damped sine
+            mix += c.Im[k];                          // imaginary part = damped sine
             // Env tracks the starting amplitude times decay, independent of phase, for the cutoff
             // test.
             c.Env[k] *= decay;
@@ -144,7 +144,7 @@ internal partial class RainSynth
 
             // Chirp slightly above 1 raises the pitch a little every sample.
             c.PStep[k] *= c.PChirp[k];
-            irregularity += MathF.Sin(c.PPhase[k]) * c.PEnv[k];
+            mix += MathF.Sin(c.PPhase[k]) * c.PEnv[k];
             c.PEnv[k] *= c.PDecay[k];
             if (c.PEnv[k] < 0.0001f)
             {
@@ -165,10 +165,10 @@ internal partial class RainSynth
             c.Low += svf * c.Band;
             float high = noise - c.Low - 0.7f * c.Band;
             c.Band += svf * high;
-            irregularity += c.Band * wind;
+            mix += c.Band * wind;
         }
 
-        return irregularity;
+        return mix;
     }
 
     private void StartTick(Channel c)
@@ -196,11 +196,11 @@ internal partial class RainSynth
 
     private void StartHailTick(Channel c)
     {
-        bool heavy = Rand() < 0.12f + CrackGain * HailSize;
+        bool heavy = Rand() < 0.12f + 0.2f * HailSize;
         float pitch = heavy ? 220 + 380 * Rand() : (900 + 2200 * Rand()) * (1.15f - 0.4f * HailSize);
         float tau = heavy ? 0.02f + 0.03f * Rand() : 0.004f + 0.008f * Rand();
         float shape = Rand();
-        float amp = 1f * (heavy ? 0.12f : 0.07f) * (0.3f + 0.7f * shape * shape * shape) * (0.7f + CrackleGain * HailSize);
+        float amp = HailGain * (heavy ? 0.12f : 0.07f) * (0.3f + 0.7f * shape * shape * shape) * (0.7f + 0.6f * HailSize);
         float omega = TwoPi * pitch / SampleRate;
         // Random starting phase, unlike drops, so hail attacks vary in sharpness.
         float angle = Rand() * TwoPi;

@@ -190,9 +190,9 @@ sealed partial class RainSynth
 
         // Only close strikes get the crack and the boom.
         float near = distance < 0.35f ? (0.35f - distance) / 0.35f : 0f;
-        t.Crack = near * 0.2f;
-        t.Crackle = near * 0.6f;
-        t.Boom = near * 0.35f;
+        t.Crack = near * CrackGain;
+        t.Crackle = near * CrackleGain;
+        t.Boom = near * BoomGain;
         t.BoomStep = TwoPi * (42f + 18f * Rand()) / SampleRate;
         _thunder.Add(t);
     }
