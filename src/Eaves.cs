@@ -1,5 +1,4 @@
 using System.Numerics;
-using Vortice.Mathematics;
 
 namespace DesktopRain;
 
@@ -126,7 +125,7 @@ internal sealed class Eaves
         if (_dripCount >= MaxDrips) return;
         _drips[_dripCount++] = new Drip
         {
-            X = b * 8 + 8f * (0.2f + 0.6f * Rand()),
+            X = b * ScreenGeometry.Bucket + ScreenGeometry.Bucket * (0.2f + 0.6f * Rand()),
             Y = y,
             K = PixelsPerMetre * g.Scale / 1.3f,
             Hang = 0.8f + 1.7f * Rand(),
@@ -141,7 +140,7 @@ internal sealed class Eaves
         {
             _drips[_dripCount++] = new Drip
             {
-                X = b * 8 + 4,
+                X = b * ScreenGeometry.Bucket + ScreenGeometry.Bucket / 2,
                 Y = _icicleBase[b],
                 K = PixelsPerMetre * g.Scale / 1.3f,
                 Falling = true,
@@ -163,7 +162,7 @@ internal sealed class Eaves
             float len = _icicle[b];
             // Icicles shorter than half a pixel are not drawn but keep growing.
             if (len < 0.5f) continue;
-            inst[n++] = Icicle(b * 8 + 4, _icicleBase[b], len, vis, g);
+            inst[n++] = Icicle(b * ScreenGeometry.Bucket + ScreenGeometry.Bucket / 2, _icicleBase[b], len, vis, g);
         }
         for (int i = 0; i < _dripCount && n < inst.Length; i++)
         {
@@ -186,7 +185,7 @@ internal sealed class Eaves
                 Len = stretch,
                 Width = 2f * r,
                 Alpha = MathF.Min(1f, 0.8f * vis),
-                Kind = 0f,
+                Kind = Kinds.Streak,
             };
         }
     }
@@ -197,7 +196,7 @@ internal sealed class Eaves
         Dir = new Vector2((2.2f + length * 0.12f) * g.Scale, 0),
         Len = length,
         Alpha = MathF.Min(1f, 0.85f * vis),
-        Kind = 12f,
+        Kind = Kinds.Icicle,
     };
 
     private float Rand()
@@ -214,7 +213,7 @@ internal sealed class Eaves
     {
         int h = i * 374761393 + seed * 668265263;
         int h2 = (h ^ (int)((uint)h >> 13)) * 1274126177;
-        return (uint)((h2 ^ (int)((uint)h2 >> 16)) & 0xFFFFFF) / (float)0xFFFFFF;
+        return ((h2 ^ (int)((uint)h2 >> 16)) & 0xFFFFFF) / (float)0xFFFFFF;
     }
 
     public const int MaxDrips = 400;

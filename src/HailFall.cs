@@ -243,7 +243,7 @@ internal sealed class HailFall
                 Len = s.Lying ? 0f : speed * exposure,
                 Width = 2f * s.Radius * (0.35f + 0.65f * melt),
                 Alpha = MathF.Min(1f, s.Alpha * vis) * melt,
-                Kind = 8f,
+                Kind = Kinds.Hail,
             };
         }
     }

@@ -117,7 +117,7 @@ internal sealed class LeafFall
             return false;
         int b = g.BucketOf(f.X);
         float surface = g.Floor[b];
-        bool onLedge = false, tryUmbrella = false;
+        bool onLedge = false, onUmbrella = false;
         // tipY is taken before the move, so a leaf already below a ledge cannot snap up onto it.
         if (f.HitsLedges && landOnWindows && g.Ledge[b] < surface && tipY <= g.Ledge[b])
         {
@@ -129,11 +129,11 @@ internal sealed class LeafFall
         if (f.HitsLedges && g.UmbrellaTop(f.X, out float roof) && roof < surface && tipY <= roof)
         {
             surface = roof;
-            tryUmbrella = true;
+            onUmbrella = true;
         }
         if (f.Y + f.Size * 0.3f < surface)
             return false;
-        if (tryUmbrella)
+        if (onUmbrella)
         {
             // Slide off the umbrella away from its centre and fall on to
             // the floor.
@@ -221,21 +221,21 @@ internal sealed class LeafFall
         f = default;
         // Depth: nearer leaves are larger, faster and more opaque.
         // Everything below is a multiple of K.
-        float rawK = 0.7f + 4.3f * MathF.Pow(Rand(), 1.6f);
-        // rawK lies between 0.7 and 5.0 and is skewed toward near leaves. At scale 1, rawK 1 gives
-        // K = 450 and rawK 5 gives K = 90.
-        f.K = PixelsPerMetre * g.Scale / rawK;
+        float depth = 0.7f + 4.3f * MathF.Pow(Rand(), 1.6f);
+        // depth lies between 0.7 and 5.0 and is skewed toward near leaves. At scale 1, depth 1 gives
+        // K = 450 and depth 5 gives K = 90.
+        f.K = PixelsPerMetre * g.Scale / depth;
         f.Size = (0.03f + 0.025f * Rand()) * f.K;
-        // rawK 1 gives about 1.0, and rawK 5 gives e^-0.4 ≈ 0.67. Near leaves can exceed 1, and
+        // depth 1 gives about 1.0, and depth 5 gives e^-0.4 ≈ 0.67. Near leaves can exceed 1, and
         // Build caps the result.
-        f.Alpha = MathF.Exp(-(rawK - 1f) / 10f) * (0.85f + 0.15f * Rand());
+        f.Alpha = MathF.Exp(-(depth - 1f) / 10f) * (0.85f + 0.15f * Rand());
         // One look falls in 0.08 to 0.98 and the other in 1.08 to 1.98, so the integer part
         // selects the look.
         f.Look = (Rand() < 0.45f ? 1f : 0f) + 0.08f + 0.9f * Rand();   // two looks, varied within each
         f.Tumbling = Rand() < 0.3f;
         f.Vy = (0.8f + 0.6f * Rand()) * f.K * (f.Tumbling ? 1.3f : 1f);
         f.Vx = wind * f.K;
-        f.HitsLedges = rawK < 4.5f;   // the deepest leaves pass behind a sill
+        f.HitsLedges = depth < 4.5f;   // the deepest leaves pass behind a sill
 
         f.Phase = Rand() * 6.2832f;
         f.Freq = 2.5f + 2.5f * Rand();
@@ -251,8 +251,8 @@ internal sealed class LeafFall
 
         // Entry edge from the motion: from above the top edge or from the
         // upwind side, in proportion to the flow through each edge.
-        float belowArea = f.Vy * g.Width, sideArea = MathF.Abs(f.Vx) * g.Height;
-        if (Rand() * (belowArea + sideArea) < belowArea)
+        float topFlow = f.Vy * g.Width, sideFlow = MathF.Abs(f.Vx) * g.Height;
+        if (Rand() * (topFlow + sideFlow) < topFlow)
         {
             float sx = 0f;
             for (int attempt = 0; attempt < 4; attempt++)
@@ -295,7 +295,7 @@ internal sealed class LeafFall
                 Dir = new System.Numerics.Vector2(MathF.Cos(f.Rot), MathF.Sin(f.Rot)) * f.Size,
                 Len = f.Look, Width = f.Face,
                 Alpha = MathF.Min(1f, f.Alpha * vis) * alpha,
-                Kind = 17f,
+                Kind = Kinds.Leaf,
             };
         }
     }

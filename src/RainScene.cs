@@ -1,5 +1,4 @@
 using System.Numerics;
-using System.Runtime.InteropServices;
 
 namespace DesktopRain;
 
@@ -97,7 +96,7 @@ internal sealed class RainScene
         && Flash <= 0f && _snow.IsEmpty && _hail.IsEmpty && _leaves.IsEmpty && _ground.IsEmpty && _eaves.IsEmpty
         && _glass.IsEmpty && _rainbowAge < 0f && _fog <= 0f && _night.IsEmpty;
 
-    /// <summary>Reported each frame a thunderclap is due: seconds until the sound, closeness 0…1, and the strike's screen x as -1…1 for the sound's placement.</summary>
+    /// <summary>Reported each frame a thunderclap is due: seconds until the sound, distance 0 (near) to 1 (far), and the strike's screen x as -1…1 for the sound's placement.</summary>
     public event Action<float, float, float>? Thunder;
 
     /// <param name="seed">0 keeps the default seed; any other value seeds the generator.</param>
@@ -172,7 +171,7 @@ internal sealed class RainScene
     };
 
     /// <summary>Mean wind and gust strength for a wind setting.</summary>
-    private static (float Mean, float Slow) WindFor(WindSetting wind) => wind switch
+    private static (float Mean, float Gust) WindFor(WindSetting wind) => wind switch
     {
         WindSetting.BreezeLeft => (-2.5f, 1.3f),
         WindSetting.BreezeRight => (2.5f, 1.3f),
@@ -217,7 +216,7 @@ internal sealed class RainScene
         // Rain bands drift with the wind.
         _bandOffset += _wind * 35f * g.Scale * dt;
 
-        float density = (_variation * _ramp * s.DensityScale);
+        float density = _variation * _ramp * s.DensityScale;
         float rainNow = mix.RainShare * _variation * _ramp;
         if (rainNow > 0.1f) _lastRain = _time;
         float snowNow = mix.SnowShare > 0f ? SnowLoudness(mix.Snow) * _variation * _ramp * mix.SnowShare : 0f;
@@ -353,33 +352,33 @@ internal sealed class RainScene
     private void Spawn(ref Drop d, ScreenGeometry g, Preset preset, bool bands, float jitter)
     {
         // Each drop sits at a random distance; nearer ones move faster on screen.
-        float D = 0.75f + 9.25f * MathF.Pow(Rand(), 1.35f);
+        float depth = 0.75f + 9.25f * MathF.Pow(Rand(), 1.35f);
         // Drop diameter: exponential above the preset's floor, capped at its largest.
         float Dmm = MathF.Min(preset.DMax, preset.DMin - preset.DMean * MathF.Log(1f - 0.999f * Rand()));
         // Terminal fall speed in metres per second from the diameter.
         float vt = Math.Max(0.7f, 9.65f - 10.3f * MathF.Exp(-0.6f * Dmm));
-        // K turns metres per second into pixels per second at this distance: 450 px per metre at D
-        // = 1, scaled by the display scale and divided by distance.
-        d.K = 450f * g.Scale / D;
+        // K turns metres per second into pixels per second at this distance: 450 px per metre at
+        // depth 1, scaled by the display scale and divided by distance.
+        d.K = PixelsPerMetre * g.Scale / depth;
         d.D = Dmm;
         d.Vy = vt * d.K * (0.95f + 0.1f * Rand());
         d.Vx = _wind * d.K;
         d.Response = 0.06f + 0.12f * Dmm;           // how fast small drops track the wind
         // Only drops nearer than 4.5 can hit ledges and umbrellas; farther ones pass to the floor.
-        d.HitsLedges = D < 4.5f;
+        d.HitsLedges = depth < 4.5f;
         d.LandY = float.NaN;
         d.Phase = Rand() * 6.2832f;
 
         // Streak width and alpha fall off with distance; the nearest drops get wider and fainter.
-        float length = (0.50f + 0.70f * Dmm) * g.Scale / MathF.Pow(D, 0.75f);
-        float alpha = 0.42f * (0.7f + 0.3f * MathF.Min(1, Dmm / 2)) * MathF.Exp(-(D - 1f) / 14f) * (0.7f + 0.6f * Rand());
-        if (D < 1.4f)
+        float width = (0.50f + 0.70f * Dmm) * g.Scale / MathF.Pow(depth, 0.75f);
+        float alpha = 0.42f * (0.7f + 0.3f * MathF.Min(1, Dmm / 2)) * MathF.Exp(-(depth - 1f) / 14f) * (0.7f + 0.6f * Rand());
+        if (depth < 1.4f)
         {
-            float tiny = 1.4f - D;
-            length += tiny * 5f * g.Scale;
+            float tiny = 1.4f - depth;
+            width += tiny * 5f * g.Scale;
             alpha /= 1f + tiny * 3f;
         }
-        d.Width = length;
+        d.Width = width;
         d.Alpha = alpha;
 
         float x = 0;
@@ -406,7 +405,7 @@ internal sealed class RainScene
     private static Drop DripDrop(float size, ScreenGeometry g) => new()
     {
         D = 2.5f * size,
-        K = 450f * g.Scale / 1.3f,
+        K = PixelsPerMetre * g.Scale / 1.3f,
         Width = 1.6f * g.Scale,
         Alpha = 0.35f,
     };
@@ -583,16 +582,16 @@ internal sealed class RainScene
         if (!active || !s.Rainbows || _daylight < 0.6f) return;
         // A rainbow can follow a shower only 2 to 30 seconds after the rain, and only once per
         // shower.
-        bool sampleInReady = !_rainbowThisShower && rainNow < 0.08f && _time - _lastRain is > 2f and < 30f;
-        bool dryInOut = false;
+        bool afterShower = !_rainbowThisShower && rainNow < 0.08f && _time - _lastRain is > 2f and < 30f;
+        bool inLightRain = false;
         _nextRainbowChance -= dt;
         if (_nextRainbowChance <= 0f)
         {
             _nextRainbowChance = 90f + 120f * Rand();
             // Every 90 to 210 seconds there is a 30% chance of a rainbow during light rain.
-            dryInOut = rainNow is > 0.05f and < 0.5f && Rand() < 0.3f;
+            inLightRain = rainNow is > 0.05f and < 0.5f && Rand() < 0.3f;
         }
-        if (sampleInReady || dryInOut) StartRainbow(g);
+        if (afterShower || inLightRain) StartRainbow(g);
     }
 
     private void StartRainbow(ScreenGeometry g)
@@ -609,7 +608,7 @@ internal sealed class RainScene
         float x = r.X + (r.Z - r.X) * (0.3f + 0.4f * Rand());
         // Packed as centre x, centre y, radius and base y for the rainbow instance in Build; the
         // centre lies below the base, so only the top of the bow rises above it.
-        _rainbow = new(x, workH + height * (0.22f * 1f), height, workH);
+        _rainbow = new(x, workH + height * 0.22f, height, workH);
         _rainbowAge = 0;
         _rainbowLife = 50f + 40f * Rand();
         _rainbowThisShower = true;
@@ -632,9 +631,8 @@ internal sealed class RainScene
         _cloudTime = (_cloudTime + dt) % 50000f;
 
         // Lit and dark cloud colours darken with shade and at night; golden hour warms the lit side.
-        static Vector3 Lerp3(Vector3 a, Vector3 b, float t) => Vector3.Lerp(a, b, t);
-        var lit = Lerp3(new(0.84f, 0.86f, 0.89f), new(0.44f, 0.46f, 0.52f), _cloudShade);   // storm silvers
-        var dark = Lerp3(new(0.60f, 0.62f, 0.66f), new(0.12f, 0.13f, 0.16f), _cloudShade);  // ash bellies
+        var lit = Vector3.Lerp(new(0.84f, 0.86f, 0.89f), new(0.44f, 0.46f, 0.52f), _cloudShade);   // storm silvers
+        var dark = Vector3.Lerp(new(0.60f, 0.62f, 0.66f), new(0.12f, 0.13f, 0.16f), _cloudShade);  // ash bellies
         float night = 1f - _daylight;
         lit *= Vector3.Lerp(Vector3.One, new(0.32f, 0.36f, 0.44f), night);
         dark *= Vector3.Lerp(Vector3.One, new(0.5f, 0.52f, 0.6f), night);
@@ -690,10 +688,10 @@ internal sealed class RainScene
         // resets.
         if (monitor < 0) return;
         var r = g.MonitorRects[monitor];
-        float width = r.Z - r.X, cloudBandBottom = (r.W - r.Y) * CloudBand;
+        float width = r.Z - r.X, cloudBandHeight = (r.W - r.Y) * CloudBand;
 
-        float closeness = Rand();
-        float size = g.Scale * (1.15f - 0.6f * closeness);         // distant bolts render smaller
+        float distance = Rand();
+        float size = g.Scale * (1.15f - 0.6f * distance);         // distant bolts render smaller
         float x = r.X + width * (0.08f + 0.84f * Rand());
         // The cloud glow centres on the strike.
         _strikeX = x;
@@ -702,24 +700,24 @@ internal sealed class RainScene
 
         if (_cloudBolt)
         {
-            var cloud = new Vector2(x, r.Y + cloudBandBottom * (0.2f + 0.3f * Rand()));
-            float run = (250 + PixelsPerMetre * Rand()) * size * (Rand() < 0.5f ? -1f : 1f);
+            var cloud = new Vector2(x, r.Y + cloudBandHeight * (0.2f + 0.3f * Rand()));
+            float run = (250 + 450f * Rand()) * size * (Rand() < 0.5f ? -1f : 1f);
             var ground = cloud + new Vector2(run, (Rand() - 0.4f) * 90f * size);   // mostly horizontal
             x += run * 0.5f;
-            AddChannel(cloud, ground, (1.4f - 0.6f * closeness) * g.Scale, 0.75f - 0.3f * closeness, depth: 0,
+            AddChannel(cloud, ground, (1.4f - 0.6f * distance) * g.Scale, 0.75f - 0.3f * distance, depth: 0,
                 revealStart: 0, revealEnd: 1, size);
             _revealTime = 0.12f + 0.1f * Rand();
             _leader = 0;
         }
         else
         {
-            var cloud = new Vector2(x, r.Y + cloudBandBottom * (0.35f + 0.25f * Rand()));
+            var cloud = new Vector2(x, r.Y + cloudBandHeight * (0.35f + 0.25f * Rand()));
             float baseY = g.Floor[g.BucketOf(x)];          // the floor under the strike
-            // Closer strikes end higher above the floor. At closeness 1 the bolt stops 55% of the
+            // Farther strikes end higher above the floor. At distance 1 the bolt stops 55% of the
             // way back toward the cloud.
-            float end = baseY - (baseY - cloud.Y) * 0.55f * closeness;
+            float end = baseY - (baseY - cloud.Y) * 0.55f * distance;
             var ground = new Vector2(x + (Rand() - 0.5f) * 0.4f * (end - cloud.Y), end);
-            AddChannel(cloud, ground, (2.4f - 1.5f * closeness) * g.Scale, 1f - 0.5f * closeness, depth: 0,
+            AddChannel(cloud, ground, (2.4f - 1.5f * distance) * g.Scale, 1f - 0.5f * distance, depth: 0,
                 revealStart: 0, revealEnd: 1, size);
             // Cloud-to-ground reveal equals the leader time, so the first return stroke flashes
             // just as the channel reaches the floor.
@@ -732,15 +730,13 @@ internal sealed class RainScene
         for (int i = 0; i < _pulses; i++)
         {
             _pulseAt[i] = at;
-            _pulseAmp[i] = (1f - 0.65f * closeness) * (i == 0 ? 0.6f + 0.4f * Rand() : 0.35f + 0.65f * Rand());
+            _pulseAmp[i] = (1f - 0.65f * distance) * (i == 0 ? 0.6f + 0.4f * Rand() : 0.35f + 0.65f * Rand());
             at += 0.05f + 0.2f * Rand();
         }
         _strikeAge = 0;
 
-        // Sound delay runs from 0.3 s for a far strike up to 5.3 s at closeness 1. Note that,
-        // unlike the name suggests, the shown code makes higher closeness give a longer delay, a
-        // smaller bolt and a dimmer flash.
-        Thunder?.Invoke(0.3f + closeness * 5f, closeness, Math.Clamp(x / g.Width * 2 - 1, -1f, 1f));
+        // Sound delay runs from 0.3 s for a near strike up to 5.3 s at distance 1.
+        Thunder?.Invoke(0.3f + distance * 5f, distance, Math.Clamp(x / g.Width * 2 - 1, -1f, 1f));
     }
 
     private int PickMonitor(ScreenGeometry g)
@@ -764,7 +760,7 @@ internal sealed class RainScene
         if (chordLength < 4) return;
         float step = Math.Max(5f * size, chordLength / (depth == 0 ? 38f : 14f));      // about 38 steps for the main channel, 14 for branches
         var p = from;
-        float b = 0;
+        float travelled = 0;
 
         // The guard and the segment cap bound the walk even if the jitter keeps it from arriving.
         // Branches share the same cap, so a deep fork can leave the main channel short.
@@ -778,7 +774,7 @@ internal sealed class RainScene
             bool arrived = remaining < step * 1.3f;
             var next = arrived ? to : p + Rotate(dir, Gaussian() * 0.55f) * (step * (0.5f + Rand()));
 
-            float reveal = Math.Clamp(b / chordLength, 0f, 1f);
+            float reveal = Math.Clamp(travelled / chordLength, 0f, 1f);
             _bolt[_boltCount++] = new BoltSegment
             {
                 A = p, B = next,
@@ -787,7 +783,7 @@ internal sealed class RainScene
                 Reveal = revealStart + (revealEnd - revealStart) * reveal,
                 Branch = depth > 0,
             };
-            b += Vector2.Distance(p, next);
+            travelled += Vector2.Distance(p, next);
             p = next;
             if (arrived) break;
 
@@ -797,7 +793,7 @@ internal sealed class RainScene
                 var branchEnd = next + Rotate(dir, side * (0.35f + 0.6f * Rand())) * (remaining * (0.15f + 0.35f * Rand()) * (depth == 0 ? 1f : 0.6f));
                 // A branch reveals from where it leaves the channel, over the next 40% of the
                 // reveal.
-                float branchReveal = revealStart + (revealEnd - revealStart) * Math.Clamp(b / chordLength, 0f, 1f);
+                float branchReveal = revealStart + (revealEnd - revealStart) * Math.Clamp(travelled / chordLength, 0f, 1f);
                 AddChannel(next, branchEnd, width * 0.55f, brightness * (0.45f + 0.25f * Rand()), depth + 1,
                     branchReveal, Math.Min(1f, branchReveal + 0.4f), size);
             }
@@ -830,7 +826,7 @@ internal sealed class RainScene
             {
                 Dir = new(g.Width, g.Height),
                 Alpha = Flash * 0.12f * plus,
-                Kind = 3f,
+                Kind = Kinds.Sky,
             };
         }
 
@@ -849,7 +845,7 @@ internal sealed class RainScene
                 instances[count++] = new()
                 {
                     Pos = new(r.X, r.Y), Dir = new(r.Z - r.X, (r.W - r.Y) * CloudBand),
-                    Alpha = cloudAlpha, Kind = 4f,
+                    Alpha = cloudAlpha, Kind = Kinds.Cloud,
                 };
             }
         }
@@ -865,7 +861,7 @@ internal sealed class RainScene
                 instances[count++] = new()
                 {
                     Pos = new(r.X, workH - height), Dir = new(r.Z - r.X, height), Len = 1f,
-                    Alpha = Math.Min(0.95f, _fog * calm), Kind = 4f,
+                    Alpha = Math.Min(0.95f, _fog * calm), Kind = Kinds.Cloud,
                 };
             }
         }
@@ -906,7 +902,7 @@ internal sealed class RainScene
                 instances[count++] = new()
                 {
                     Pos = seg.B, Dir = delta / len, Len = len, Width = seg.Width,
-                    Alpha = alpha, Kind = 5f,
+                    Alpha = alpha, Kind = Kinds.Bolt,
                 };
             }
         }
@@ -918,7 +914,7 @@ internal sealed class RainScene
             instances[count++] = new()
             {
                 Dir = new(g.Width, g.Height),
-                Alpha = 1f, Kind = 6f,
+                Alpha = 1f, Kind = Kinds.BoltLayer,
             };
         }
 
@@ -930,7 +926,7 @@ internal sealed class RainScene
             instances[count++] = new()
             {
                 Pos = new(_rainbow.X, _rainbow.Y), Dir = new(_rainbow.Z, _rainbow.W - _rainbow.Y),
-                Alpha = MathF.Max(0f, 0.17f * envelope * _daylight * Math.Min(1.3f, opacity)), Kind = 13f,
+                Alpha = MathF.Max(0f, 0.17f * envelope * _daylight * Math.Min(1.3f, opacity)), Kind = Kinds.Rainbow,
             };
         }
 
@@ -943,7 +939,7 @@ internal sealed class RainScene
             {
                 // Direction carries the x/y radii.
                 Pos = new(m.X, m.Y), Dir = new(m.Rx * (0.7f + 0.6f * life), m.Ry * (0.8f + 0.4f * life)),
-                Alpha = m.Alpha * MathF.Sin(MathF.PI * life) * opacity, Kind = 2f,
+                Alpha = m.Alpha * MathF.Sin(MathF.PI * life) * opacity, Kind = Kinds.Mist,
             };
         }
 
@@ -957,9 +953,9 @@ internal sealed class RainScene
             ref var d = ref _drops[i];
             // Skip drops still well above the screen; a landed one keeps only the part of its streak above the impact point.
             if (d.Y < -2 * d.Width) continue;
-            float fallLen = MathF.Sqrt(d.Vx * d.Vx + d.Vy * d.Vy);
-            float ux = d.Vx / fallLen, uy = d.Vy / fallLen;
-            float len = fallLen * _exposure;
+            float speed = MathF.Sqrt(d.Vx * d.Vx + d.Vy * d.Vy);
+            float ux = d.Vx / speed, uy = d.Vy / speed;
+            float len = speed * _exposure;
             float x = d.X, y = d.Y;
             if (!float.IsNaN(d.LandY) && y > d.LandY)
             {
@@ -975,20 +971,20 @@ internal sealed class RainScene
             instances[count++] = new()
             {
                 Pos = new(x, y), Dir = new(ux, uy), Len = len,
-                Width = d.Width, Alpha = d.Alpha * opacity, Kind = 0f,
+                Width = d.Width, Alpha = d.Alpha * opacity, Kind = Kinds.Streak,
             };
         }
 
         for (int i = 0; i < _dropletCount; i++)
         {
             ref var dr = ref _droplets[i];
-            float fallLen = MathF.Sqrt(dr.Vx * dr.Vx + dr.Vy * dr.Vy);
+            float speed = MathF.Sqrt(dr.Vx * dr.Vx + dr.Vy * dr.Vy);
             // Below 1 px/s the direction is undefined, so a straight-down direction stands in.
-            var u = fallLen > 1 ? new Vector2(dr.Vx / fallLen, dr.Vy / fallLen) : new Vector2(0, 1);
+            var u = speed > 1 ? new Vector2(dr.Vx / speed, dr.Vy / speed) : new Vector2(0, 1);
             instances[count++] = new()
             {
-                Pos = new(dr.X, dr.Y), Dir = u, Len = fallLen * _exposure * 0.8f,
-                Width = dr.Width, Alpha = dr.Alpha * opacity * (1 - dr.Age / 1.2f), Kind = 0f,
+                Pos = new(dr.X, dr.Y), Dir = u, Len = speed * _exposure * 0.8f,
+                Width = dr.Width, Alpha = dr.Alpha * opacity * (1 - dr.Age / 1.2f), Kind = Kinds.Streak,
             };
         }
 
@@ -1003,7 +999,7 @@ internal sealed class RainScene
                 Pos = new(r.X, r.Y),
                 Dir = new(radius, radius * 0.28f),                   // the 3.6:1 ground-perspective foreshortening
                 Len = r.Thickness,
-                Alpha = r.Alpha * (1 - p) * (1 - p) * opacity, Kind = 1f,
+                Alpha = r.Alpha * (1 - p) * (1 - p) * opacity, Kind = Kinds.Ring,
             };
         }
 
@@ -1023,7 +1019,7 @@ internal sealed class RainScene
                 instances[count++] = new()
                 {
                     Pos = new(r.X, r.Y), Dir = new(r.Z - r.X, r.W - r.Y), Len = _glass.Frost,
-                    Alpha = MathF.Min(1f, opacity), Kind = 16f,
+                    Alpha = MathF.Min(1f, opacity), Kind = Kinds.Frost,
                 };
             }
         }
@@ -1036,7 +1032,7 @@ internal sealed class RainScene
             instances[count++] = new()
             {
                 Pos = g.UmbrellaCentre, Dir = new(g.UmbrellaRadius, 16f * g.Scale),
-                Alpha = MathF.Min(1f, _ramp * 2f), Kind = 14f,
+                Alpha = MathF.Min(1f, _ramp * 2f), Kind = Kinds.Umbrella,
             };
         }
 

@@ -225,10 +225,10 @@ internal sealed class SnowFall
     void Spawn(ref Flake f, ScreenGeometry g, float wind, FlakeSize size, float jitter)
     {
         f = default;
-        // Depth: rawK lies between 0.7 and 7, skewed toward near flakes; at
-        // scale 1, rawK 1 gives K = 450.
-        float rawK = 0.7f + 6.3f * MathF.Pow(Rand(), 1.3f);
-        f.K = PixelsPerMetre * g.Scale / rawK;
+        // depth lies between 0.7 and 7, skewed toward near flakes; at
+        // scale 1, depth 1 gives K = 450.
+        float depth = 0.7f + 6.3f * MathF.Pow(Rand(), 1.3f);
+        f.K = PixelsPerMetre * g.Scale / depth;
         // Radius at depth 1 and fall speed, by the flake size: fine powder is
         // small and slow, large crystals big and quicker.
         float u = Rand();
@@ -242,9 +242,9 @@ internal sealed class SnowFall
         f.Fall = fall * f.K;
         // Big flakes in focus show their six arms; the nearest are blurred.
         float arms = size == FlakeSize.Large ? 1f : size == FlakeSize.Mixed ? 0.6f : 0f;
-        f.Crystal = arms * Math.Clamp((f.Size / g.Scale - 2.5f) / 2.5f, 0f, 1f) * (rawK < 0.9f ? 0.3f : 1f);
-        f.Alpha = 0.95f * MathF.Exp(-(rawK - 1f) / 9f) * (0.75f + 0.25f * Rand()) * (rawK < 0.9f ? 0.7f : 1f);
-        f.HitsLedges = rawK < 4.5f;   // the deepest flakes pass behind a sill
+        f.Crystal = arms * Math.Clamp((f.Size / g.Scale - 2.5f) / 2.5f, 0f, 1f) * (depth < 0.9f ? 0.3f : 1f);
+        f.Alpha = 0.95f * MathF.Exp(-(depth - 1f) / 9f) * (0.75f + 0.25f * Rand()) * (depth < 0.9f ? 0.7f : 1f);
+        f.HitsLedges = depth < 4.5f;   // the deepest flakes pass behind a sill
 
         f.Phase = Rand() * 6.2832f;
         f.Freq = 1.5f + 2.5f * Rand();
@@ -256,8 +256,8 @@ internal sealed class SnowFall
 
         // Entry edge from the motion: from above the top edge or from the
         // upwind side, in proportion to the flow through each edge.
-        float belowArea = f.Vy * g.Width, sideArea = MathF.Abs(f.Vx) * g.Height;
-        if (Rand() * (belowArea + sideArea) < belowArea)
+        float topFlow = f.Vy * g.Width, sideFlow = MathF.Abs(f.Vx) * g.Height;
+        if (Rand() * (topFlow + sideFlow) < topFlow)
         {
             float sx = 0f;
             for (int attempt = 0; attempt < 4; attempt++)
@@ -318,7 +318,7 @@ internal sealed class SnowFall
         Dir = new System.Numerics.Vector2(ScreenGeometry.Bucket, 0f),
         Len = leftHeight, Width = rightHeight,
         Alpha = MathF.Min(1f, vis),
-        Kind = 9f,
+        Kind = Kinds.Pile,
     };
 
     /// <summary>
@@ -338,7 +338,7 @@ internal sealed class SnowFall
                 Dir = new System.Numerics.Vector2(MathF.Cos(f.Rot), MathF.Sin(f.Rot)),
                 Len = f.Crystal, Width = f.Size,
                 Alpha = MathF.Min(1f, f.Alpha * vis),
-                Kind = 7f,
+                Kind = Kinds.Flake,
             };
         }
     }
