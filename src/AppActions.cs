@@ -16,7 +16,7 @@ sealed class AppActions
     public required Func<Task> InstallUpdate { get; init; }
     public required Func<string> PendingUpdate { get; init; }
     public required Action Install { get; init; }
-    public required Func<IReadOnlyList<(string Name, string Name2)>> Monitors { get; init; }
+    public required Func<IReadOnlyList<(string Name, string Label)>> Monitors { get; init; }
     public required Func<string, (string Activate, string Blocker)> Activate { get; init; }
     public required Action<bool> Contact { get; init; }
     public required Action Buy { get; init; }

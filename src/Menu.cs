@@ -241,11 +241,11 @@ sealed class MenuHeader : ToolStripMenuItem
         int top = (Height - titleH - gap - statusH) / 2;
 
         int left  = x + drop + (int)(12 * s);
-        // This is the width of the text rectangles, not a right edge: what remains after the left
-        // offset and a 14 pixel right margin, with the overflow cut by the ellipsis flag.
-        int right = Width - left - (int)(14 * s);
-        TextRenderer.DrawText(graphics, Title,  titleFont, new Rectangle(left, top,             right, titleH),  theme.Text,          Flags);
-        TextRenderer.DrawText(graphics, Status, Font,      new Rectangle(left, top + titleH + gap, right, statusH), theme.SecondaryText, Flags);
+        // The width of the text rectangles: what remains after the left offset and a 14 pixel
+        // right margin, with the overflow cut by the ellipsis flag.
+        int textWidth = Width - left - (int)(14 * s);
+        TextRenderer.DrawText(graphics, Title,  titleFont, new Rectangle(left, top,             textWidth, titleH),  theme.Text,          Flags);
+        TextRenderer.DrawText(graphics, Status, Font,      new Rectangle(left, top + titleH + gap, textWidth, statusH), theme.SecondaryText, Flags);
     }
 
     protected override void Dispose(bool disposing)
@@ -260,10 +260,6 @@ sealed class MenuHeader : ToolStripMenuItem
 /// </summary>
 sealed class WeatherBar : ToolStripMenuItem
 {
-    public WeatherBar()
-    {
-    }
-
     static readonly (Weather Value, MenuGlyph Glyph, string Label)[] Choices =
     {
         (Weather.Rain,  MenuGlyph.Rain,       "Rain"),
@@ -296,11 +292,11 @@ sealed class WeatherBar : ToolStripMenuItem
     RectangleF Chip(int i)
     {
         float s = Scale;
-        const float GapP = 9, GapC = 4;
+        const float OuterMargin = 9, ChipGap = 4;
         // Splits the width into equal chips after two 9 pixel outer margins and 4 pixel gaps; at
         // 100% and 296 wide with five chips, w = (296 - 18 - 16) / 5 = 52.4.
-        float w = (Width - 2 * GapP * s - GapC * s * (Choices.Length - 1)) / Choices.Length;
-        return new RectangleF(GapP * s + i * (w + GapC * s), 3 * s, w, Height - 8 * s);
+        float w = (Width - 2 * OuterMargin * s - ChipGap * s * (Choices.Length - 1)) / Choices.Length;
+        return new RectangleF(OuterMargin * s + i * (w + ChipGap * s), 3 * s, w, Height - 8 * s);
     }
 
     int IndexAt(Point p)
@@ -320,7 +316,7 @@ sealed class WeatherBar : ToolStripMenuItem
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         float radius = 9 * s;
 
-        using var label = new Font(Font.FontFamily, Font.Size * 0.9f, Font.Unit);
+        using var labelFont = new Font(Font.FontFamily, Font.Size * 0.9f, Font.Unit);
         for (int i = 0; i < Choices.Length; i++)
         {
             var r = Chip(i);
@@ -353,9 +349,9 @@ sealed class WeatherBar : ToolStripMenuItem
 
             // The label takes the space under the icon, from 6 + 18 + 2 scaled pixels down to 3
             // pixels above the chip's bottom.
-            var text = Rectangle.Round(new RectangleF(r.X, r.Y + 6 * s + icon + 2 * s,
+            var labelRect = Rectangle.Round(new RectangleF(r.X, r.Y + 6 * s + icon + 2 * s,
                                                       r.Width, r.Bottom - (r.Y + 6 * s + icon + 2 * s) - 3 * s));
-            TextRenderer.DrawText(graphics, Choices[i].Label, label, text,
+            TextRenderer.DrawText(graphics, Choices[i].Label, labelFont, labelRect,
                 current ? theme.OnAccent : theme.SecondaryText,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter |
                 TextFormatFlags.NoPadding | TextFormatFlags.SingleLine);

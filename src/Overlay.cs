@@ -184,11 +184,11 @@ internal sealed class Overlay : IDisposable
         var clock = Stopwatch.StartNew();
         // lastMonitors starts at 2 because Run already refreshed the monitors just before the
         // loop, so the first timed refresh can wait.
-        double last = 0, lastMonitors = 2, lastFullscreen = 0, lastBattery = 0, lastPresent = 0, lastGuard = 0, lastTopmost = 0;
-        bool presented = false, fullscreen = false, saving = false, allowed = true;
+        double last = 0, lastMonitors = 2, lastFullscreen = 0, lastBattery = 0, lastWindows = 0, lastGuard = 0, lastTopmost = 0;
+        bool presented = false, fullscreen = false, onBattery = false, allowed = true;
         Settings limited = null;
         Settings lastShown = null;
-        var shown = new Vector4[64];
+        var occluders = new Vector4[64];
 
         while (!_quit)
         {
@@ -242,22 +242,22 @@ internal sealed class Overlay : IDisposable
             {
                 lastBattery = now + 5.0;
                 // Mono's X11 driver has no power status, and a machine that can't tell runs on mains.
-                try { saving = SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
-                catch (NotImplementedException) { saving = false; }
+                try { onBattery = SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
+                catch (NotImplementedException) { onBattery = false; }
             }
-            bool compact = saving && settings.OnBattery == BatteryMode.SaveEnergy;
-            bool freeze = saving && settings.OnBattery == BatteryMode.Pause;
+            bool compact = onBattery && settings.OnBattery == BatteryMode.SaveEnergy;
+            bool freeze = onBattery && settings.OnBattery == BatteryMode.Pause;
 
             // Window rectangles are needed only for splashes, for rain drawn behind windows, or
             // for drips. Otherwise the enumeration is skipped entirely.
             bool needsWindows = settings.SplashOnWindows || !settings.InFrontOfWindows || settings.Drips;
-            if (needsWindows && now >= lastPresent)
+            if (needsWindows && now >= lastWindows)
             {
                 // In front of windows the rectangles only feed splashes and drips, so 15 Hz is
                 // enough. Behind windows they occlude the rain and must follow window moves at 60
                 // Hz.
                 double interval = settings.InFrontOfWindows ? 1.0 / 15.0 : 1.0 / 60.0;
-                lastPresent = now + interval;
+                lastWindows = now + interval;
                 _geometry.RefreshWindows(_hwnd);
             }
 
@@ -310,17 +310,17 @@ internal sealed class Overlay : IDisposable
 
             _scene.Build(settings, _geometry);
 
-            int shownCount = 0;
+            int occluderCount = 0;
             foreach (var x in _geometry.Excluded)
-                if (shownCount < shown.Length) shown[shownCount++] = x;
+                if (occluderCount < occluders.Length) occluders[occluderCount++] = x;
             // Behind the windows, the windows themselves occlude the rain.
             if (!settings.InFrontOfWindows)
-                for (int i = 0; i < _geometry.OccluderCount && shownCount < shown.Length; i++)
-                    shown[shownCount++] = _geometry.Occluders[i];
+                for (int i = 0; i < _geometry.OccluderCount && occluderCount < occluders.Length; i++)
+                    occluders[occluderCount++] = _geometry.Occluders[i];
 
             // On battery with SaveEnergy, presenting every second vblank roughly halves the frame
             // rate.
-            Present(shown.AsSpan(0, shownCount), syncInterval: compact ? 2u : 1u);
+            Present(occluders.AsSpan(0, occluderCount), syncInterval: compact ? 2u : 1u);
         }
     }
 

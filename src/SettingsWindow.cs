@@ -972,8 +972,8 @@ sealed class SettingsWindow : Form, IGlassHost
 		var monitors = _app.Monitors();
 		for (int i = 0; i < monitors.Count; i++)
 		{
-			var (name, local) = monitors[i];
-			Switch(MenuGlyph.Display, local, null,
+			var (name, label) = monitors[i];
+			Switch(MenuGlyph.Display, label, null,
 				() => Array.IndexOf(_s.DisabledMonitors, name) < 0, on =>
 				{
 					// A new array is built and assigned rather than the old one changed in place,

@@ -152,18 +152,18 @@ internal sealed class TrayApp : ApplicationContext
             TogglePause = TogglePause,
             Monitors = () =>
             {
-                var scene = new ScreenGeometry();
-                scene.RefreshMonitors();
+                var geometry = new ScreenGeometry();
+                geometry.RefreshMonitors();
                 var rows = new List<(string, string)>();
-                for (int i = 0; i < scene.MonitorRects.Length; i++)
+                for (int i = 0; i < geometry.MonitorRects.Length; i++)
                 {
-                    var r = scene.MonitorRects[i];
+                    var r = geometry.MonitorRects[i];
                     // MonitorRects hold edges, not sizes: X and Y are left and top, Z and W are
                     // right and bottom. So the size is Z−X by W−Y, for example 1920 wide from X=0
                     // and Z=1920.
                     var label = $"Display {i + 1}  ·  {r.Z - r.X:0}×{r.W - r.Y:0}" +
-                        (i == scene.PrimaryMonitor ? "  ·  main" : "");
-                    rows.Add((scene.MonitorNames[i], label));
+                        (i == geometry.PrimaryMonitor ? "  ·  main" : "");
+                    rows.Add((geometry.MonitorNames[i], label));
                 }
                 return rows;
             }
