@@ -94,9 +94,9 @@ internal sealed class GlassSegmented : GlassControl
 
         var rects = new List<RectangleF>();
         float x = inset;
-        foreach (float natural0 in natural)
+        foreach (float naturalWidth in natural)
         {
-            float width = fit < 1f ? natural0 * fit : natural0 + extra;
+            float width = fit < 1f ? naturalWidth * fit : naturalWidth + extra;
             rects.Add(new RectangleF(x, inset, width, Height - 2 * inset));
             x += width;
         }

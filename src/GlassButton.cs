@@ -86,8 +86,8 @@ internal sealed class GlassButton : GlassControl {
 		if (_kind == ButtonKind.Standard)
 			GlassPaint.Outline(g, Theme.ControlEdge, button, r, Math.Max(1, s));
 		// The glyph and the text are centered together, with the glyph taking 24 px at 96 DPI.
-		int gw = GlassPaint.TextWidth(Text, Font) + (Glyph != MenuGlyph.None ? (int)(24f * s) : 0);
-		int x = (Width - gw) / 2;
+		int contentWidth = GlassPaint.TextWidth(Text, Font) + (Glyph != MenuGlyph.None ? (int)(24f * s) : 0);
+		int x = (Width - contentWidth) / 2;
 		if (Glyph != MenuGlyph.None) {
 			float gs = 16f * s;
 			MenuIcons.Draw(g, Glyph, new RectangleF(x, (Height - gs) / 2f, gs, gs), text);

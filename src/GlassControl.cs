@@ -55,13 +55,13 @@ internal abstract class GlassControl : Control, IAnimated {
 	public bool Step(float dt) {
 		if (IsDisposed) return false;
 		// Hover springs back to zero while disabled, even with the pointer still over the control.
-		float target = _hover && Enabled ? 1f : 0f, pressT = _press ? 1f : 0f;
-		bool changed = Motion.Approach(ref HoverT, target, dt, 18f);
-		changed |= Motion.Approach(ref PressT, pressT, dt, 30f);
+		float hoverTarget = _hover && Enabled ? 1f : 0f, pressTarget = _press ? 1f : 0f;
+		bool changed = Motion.Approach(ref HoverT, hoverTarget, dt, 18f);
+		changed |= Motion.Approach(ref PressT, pressTarget, dt, 30f);
 		bool more = StepMore(dt, ref changed);
 		if (changed) Invalidate();
 		// Keeps the control registered until both springs reach their exact targets.
-		return more || HoverT != target || PressT != pressT;
+		return more || HoverT != hoverTarget || PressT != pressTarget;
 	}
 
 	/// <summary>Extra properties a subclass springs each frame (return true while still moving).</summary>

@@ -56,19 +56,19 @@ internal sealed class GlassSlider : GlassControl {
 	/// <summary>Raised on double-click or Delete/Backspace; the owner applies its own default.</summary>
 	public event EventHandler? Reset;
 
-	private float Margin0 => 11f * S;
+	private float KnobMargin => 11f * S;
 	/// <summary>
 	/// Maps the range onto the rail inset by the knob margin; the divisor floor keeps an empty
 	/// range from dividing by zero.
 	/// </summary>
-	private float XOf(float value) => Margin0 +
-		(Width - 2f * Margin0) * (value - Minimum) / Math.Max(0.0001f, Maximum - Minimum);
+	private float XOf(float value) => KnobMargin +
+		(Width - 2f * KnobMargin) * (value - Minimum) / Math.Max(0.0001f, Maximum - Minimum);
 
 	protected override void OnPaint(PaintEventArgs e) {
 		Graphics g = e.Graphics;
 		PaintBackdrop(g);
 		float s = S, cy = Height / 2f, x = XOf(Value);
-		RectangleF rail = new(Margin0, cy - 2 * s, Width - 2f * Margin0, 4 * s);
+		RectangleF rail = new(KnobMargin, cy - 2 * s, Width - 2f * KnobMargin, 4 * s);
 		GlassPaint.Fill(g, Faded(Theme.Rail), rail, 2 * s);
 		float origin = XOf(Origin ?? Minimum);
 		// The fill runs from the origin to the knob in either direction, so an origin mid-range
@@ -77,28 +77,28 @@ internal sealed class GlassSlider : GlassControl {
 			Math.Max(origin, x), rail.Bottom);
 		GlassPaint.Fill(g, Faded(Theme.Accent), fill, 2 * s);
 		if (Default is { } d) {
-			float dx = XOf(d);
+			float defaultX = XOf(d);
 			using SolidBrush dot = new(Faded(Theme.SecondaryText));
-			g.FillEllipse(dot, dx - 2 * s, rail.Bottom + 4 * s, 4 * s, 4 * s);
+			g.FillEllipse(dot, defaultX - 2 * s, rail.Bottom + 4 * s, 4 * s, 4 * s);
 		}
 		// Knob: shadow, fill, rim, and an accent center
 		float r = 10 * s;
-		GlassPaint.Fill(g, Color.FromArgb(Theme.Shadow.A, Theme.Shadow),
+		GlassPaint.Fill(g, Theme.Shadow,
 			new RectangleF(x - r, cy - r + 1.5f * s, 2 * r, 2 * r), r);
 		using (SolidBrush knob = new(Theme.Knob))
 			g.FillEllipse(knob, x - r, cy - r, 2 * r, 2 * r);
 		GlassPaint.Outline(g, Theme.ControlEdge, new RectangleF(x - r, cy - r, 2 * r, 2 * r),
 			r, Math.Max(1, s));
-		float kd = (5.5f + 1.5f * HoverT - 1.5f * PressT) * s;
+		float centerRadius = (5.5f + 1.5f * HoverT - 1.5f * PressT) * s;
 		using (SolidBrush accent = new(Faded(GlassPaint.Mix(Theme.Accent, Theme.AccentHot, HoverT))))
-			g.FillEllipse(accent, x - kd, cy - kd, 2 * kd, 2 * kd);
+			g.FillEllipse(accent, x - centerRadius, cy - centerRadius, 2 * centerRadius, 2 * centerRadius);
 		PaintFocus(g, new RectangleF(x - r, cy - r, 2 * r, 2 * r), r);
 	}
 
 	private void SetFromX(float x) {
 		// The pointer position is clamped onto the rail; the width floor handles a control
 		// narrower than its margins.
-		float t = Math.Clamp((x - Margin0) / Math.Max(1, Width - 2f * Margin0), 0f, 1f);
+		float t = Math.Clamp((x - KnobMargin) / Math.Max(1, Width - 2f * KnobMargin), 0f, 1f);
 		Value = Minimum + t * (Maximum - Minimum);
 	}
 

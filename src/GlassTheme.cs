@@ -106,6 +106,6 @@ internal sealed record GlassTheme(
         // High contrast is checked first so the user's system colours win over the light/dark
         // preference; only outside high contrast does the menu theme pick between the two glass
         // schemes, with any value other than Light falling back to DarkGlass.
-        return MenuTheme.FromSystem() == DesktopRain.MenuTheme.Light ? LightGlass : DarkGlass;
+        return MenuTheme.FromSystem() == MenuTheme.Light ? LightGlass : DarkGlass;
     }
 }

@@ -70,7 +70,7 @@ static class Updater
         }
 
         string exe = Environment.ProcessPath!;
-        string alio = Installer.IsScreensaverSet() ? Installer.ScreensaverPath : "";
+        string screensaver = Installer.IsScreensaverSet() ? Installer.ScreensaverPath : "";
         int pid = Environment.ProcessId;
         string helper = Path.Combine(Path.GetTempPath(), "DesktopRain-update.cmd");
         File.WriteAllText(helper,
@@ -78,7 +78,7 @@ static class Updater
             ":wait\r\n" +
             $"tasklist /fi \"PID eq {pid}\" | find \"{pid}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n" +
             $"copy /y \"{download}\" \"{exe}\" >nul\r\n" +
-            (alio.Length > 0 ? $"copy /y \"{download}\" \"{alio}\" >nul\r\n" : "") +
+            (screensaver.Length > 0 ? $"copy /y \"{download}\" \"{screensaver}\" >nul\r\n" : "") +
             $"start \"\" \"{exe}\" --installed\r\n" +
             $"del \"{download}\"\r\n" +
             "(goto) 2>nul & del \"%~f0\"\r\n");
